@@ -8,10 +8,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Zensalix.Data;
 using Zensalix.Models;
 using Zensalix.Services;
-using Zensalix.Services.TimetableSolver;
 using Zensalix.Views;
 using Zensalix.Windows;
 

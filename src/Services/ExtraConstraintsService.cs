@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Zensalix.Services.Access;
+using Zensalix.Models;
 
 namespace Zensalix.Services
 {
