@@ -17,7 +17,7 @@ using Zensalix.Windows;
 
 namespace Zensalix.Pages
 {
-    public partial class TimetablePage : PageBase
+    public partial class TimetablePage : PageBase, IComponentConnector
     {
         private void ClearSubjectHighlight()
         {
