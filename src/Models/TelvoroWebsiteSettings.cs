@@ -16,6 +16,18 @@ namespace Zensalix.Models
                 && !string.IsNullOrWhiteSpace(Password);
         }
 
-        public string NormalizedBaseUrl() => DefaultApiBaseUrl;
+        public string NormalizedBaseUrl() => WebsiteUrl(DefaultApiBaseUrl);
+
+        /// <summary>
+        /// The TELVORO_WEBSITE_URL environment variable, when set, replaces the website's fixed
+        /// address (given as defaultUrl) for the account calls and the update check alike, e.g.
+        /// http://127.0.0.1:5080 for a stand-in of the website on this machine. Unset, the fixed
+        /// address stays.
+        /// </summary>
+        public static string WebsiteUrl(string defaultUrl)
+        {
+            var url = (System.Environment.GetEnvironmentVariable("TELVORO_WEBSITE_URL") ?? "").Trim().TrimEnd('/');
+            return url.Length > 0 ? url : defaultUrl;
+        }
     }
 }

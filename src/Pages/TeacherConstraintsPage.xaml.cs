@@ -646,10 +646,10 @@ namespace Zensalix.Pages
             // Applying onto a fresh load from disk means only the selected teachers change
             // relative to the saved state. Any other in-memory edits are dropped.
             _items = TimeConstraintsService.LoadTeacherNA();
-            // replace: true makes each selected teacher's slots equal to the grid. Because the
+            // replaceMode: true makes each selected teacher's slots equal to the grid. Because the
             // grid started as the union of all their slots, saving it unchanged gives every
             // selected teacher that whole union.
-            TimeConstraintsService.ApplySlotsToTeachers(_items, ids, slotsCopy, replace: true);
+            TimeConstraintsService.ApplySlotsToTeachers(_items, ids, slotsCopy, replaceMode: true);
             TimeConstraintsService.SaveTeacherNA(_items);
             UpdateGroupSummary();
             ZensalixDialog.Show("تم حفظ وتطبيق القيود لـ " + teachers.Count + " أستاذ.\nافتح الوضع «فردي» للتحقق من ظهورها.",

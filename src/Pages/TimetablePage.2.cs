@@ -65,7 +65,7 @@ namespace Zensalix.Pages
             // Disk output wins. The solver's in-memory cells are used only when the path is empty,
             // loading fails or nothing was placed on disk.
             if (string.IsNullOrWhiteSpace(path)
-                || !TimetableService.LoadFromFetOutput(path, AppPaths.CurrentFet, out cells, out activeDir, persistFound: true)
+                || !TimetableService.LoadFromFetOutput(path, AppPaths.CurrentFet, out cells, out activeDir, remapPeriods: true)
                 || cells == null || cells.Count == 0)
             {
                 if (result != null && result.Cells != null && result.Cells.Count > 0)
@@ -101,7 +101,7 @@ namespace Zensalix.Pages
                     unplaced = UnplacedLessonService.Build(AppPaths.CurrentFet, path, null, snapshot);
                     List<TimetableCell> better;
                     string betterDir;
-                    if (TimetableService.LoadFromFetOutput(path, AppPaths.CurrentFet, out better, out betterDir, persistFound: true)
+                    if (TimetableService.LoadFromFetOutput(path, AppPaths.CurrentFet, out better, out betterDir, remapPeriods: true)
                         && better != null && better.Count > 0)
                     {
                         cells = better;
@@ -772,7 +772,7 @@ namespace Zensalix.Pages
             if (EntityLabel == null) return;
             // Without activation only the class view is allowed. Setting SelectedIndex raises this
             // handler again whenever the index changes.
-            if (!ActivationService.IsActivated() && CurrentKind != TimetableKind.Cls)
+            if (!ActivationService.IsActivated() && CurrentKind != TimetableKind.Group)
             {
                 ViewCombo.SelectedIndex = 0;
                 return;

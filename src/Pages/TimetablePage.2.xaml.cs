@@ -119,9 +119,9 @@ namespace Zensalix.Pages
             EmptyPanel.Visibility = Visibility.Collapsed;
             // For the class view, the visibility of the progress bar is left to the footer
             // refresh.
-            if (GroupProgressBar != null && CurrentKind != TimetableKind.Class)
+            if (GroupProgressBar != null && CurrentKind != TimetableKind.Group)
                 GroupProgressBar.Visibility = Visibility.Collapsed;
-            GroupCompletionInfo groupInfo = CurrentKind == TimetableKind.Class
+            GroupCompletionInfo groupInfo = CurrentKind == TimetableKind.Group
                 ? UnplacedLessonService.ForGroup(_unplacedReport, selectedEntity, _cells)
                 : null;
             // This must be set before the slots are built, because AddLessonCell reads
@@ -413,7 +413,7 @@ namespace Zensalix.Pages
                 FrameworkElement emptyTop = null;
                 // The insert button appears only in the class view, when the group has missing
                 // lessons and nothing is busy.
-                if (CanEditLessons && !_busy && CurrentKind == TimetableKind.Class && _groupHasMissing)
+                if (CanEditLessons && !_busy && CurrentKind == TimetableKind.Group && _groupHasMissing)
                 {
                     string entity = EntityCombo.SelectedItem as string;
                     List<UnplacedActivity> placeable = UnplacedLessonService.PlaceableAt(
@@ -539,7 +539,7 @@ namespace Zensalix.Pages
 
             // In the class view, each subject line also names its teacher and room, so parallel
             // lessons can be told apart.
-            if (CurrentKind == TimetableKind.Class)
+            if (CurrentKind == TimetableKind.Group)
             {
                 return string.Join(Environment.NewLine,
                     distinct.Select(c =>

@@ -645,7 +645,7 @@ namespace Zensalix.Pages
             StatusText.Text = detail;
         }
 
-        private void SetStatus(string message, bool isError)
+        private void SetStatus(string message, bool isError = false)
         {
             StatusText.Text = UserTextFilter.Sanitize(message ?? string.Empty);
             // FindResource throws if the theme brush key can't be found.

@@ -671,8 +671,8 @@ namespace Zensalix.Pages
                 var r = await Task.Run(() => raceParallel
                     ? GenerateTimetableRace(progress, liveProgress, token, continuePrevious, timetableCount)
                     : useVps
-                        ? GenerateTimetableViaVps(progress, timetableCount: timetableCount, cancelToken: token)
-                        : GenerateTimetable(progress, liveProgress, timetableCount: timetableCount, cancelToken: token), token);
+                        ? GenerateTimetableViaVps(progress, timetableCount: timetableCount, cancellationToken: token)
+                        : GenerateTimetable(progress, liveProgress, timetableCount: timetableCount, cancellationToken: token), token);
 
                 // The chronometer is stopped before the elapsed time is formatted into the success
                 // message.

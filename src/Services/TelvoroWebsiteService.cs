@@ -146,7 +146,7 @@ namespace Zensalix.Services
         {
             // Sends no credentials and uses GetJson with a 30 s timeout. The query values are
             // escaped because version and cycle strings can contain spaces or symbols.
-            var baseUrl = "https://timetables.example";
+            var baseUrl = TelvoroWebsiteSettings.WebsiteUrl("https://timetables.example");
             var current = AppVersionService.GetDisplayVersion();
             var arch = AppVersionService.GetProcessArchitecture();
             var path = "/api/telvoro/update" +

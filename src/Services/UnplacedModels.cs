@@ -25,6 +25,10 @@ namespace Zensalix.Services
         /// </summary>
         public int Duration { get; set; }
 
+        /// <summary>How the lesson is named to the user: subject, group and teacher.</summary>
+        public string Label => Subject + " — " + DisplayGroup + (IsSubgroupOnly ? " (فرعي)" : "") + " — " + Teacher
+                               + (Duration > 1 ? " (" + Duration + " حصة)" : "");
+
         public override string ToString() => $"id={Id} {Subject} — {DisplayGroup}";
     }
 
@@ -43,6 +47,9 @@ namespace Zensalix.Services
         public int Count { get; set; }
         /// <summary>ساعات دراسية = عدد الفترات الزمنية.</summary>
         public int Hours { get; set; }
+
+        /// <summary>One-line text of the row: subject, group, teacher and the number of hours.</summary>
+        public string Summary => Subject + " · " + Group + (IsSubgroupOnly ? " (فرعي)" : "") + " · " + Teacher + " · " + Count + " حصة";
     }
 
     /// <summary>رسالة تظهر في أعلى قائمة “حقائب الأفواج الناقصة”.</summary>

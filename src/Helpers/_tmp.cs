@@ -1,1 +1,0 @@
-namespace Zensalix.Helpers { public class SlotCellState {} public static class TimeSlotGridBuilder {} public static class WpfUiHelper { public static void EnsureLoaded(){} } public static class SystemThemeHelper { public static void ApplyAccentColor(){} } }
