@@ -31,10 +31,10 @@ namespace Zensalix.Models
     /// <summary>Where the catch-up lessons go. Stored as an integer in RattrapageSettings.ScheduleMode.</summary>
     public enum RattrapageScheduleMode
     {
-        Manual = 0,
-        LastEvening = 1,
-        LastMorning = 2,
-        LastMorningOrLastEvening = 3,
-        LastMorningOrFirstOrLastEvening = 4,
+        LastEvening = 0,
+        LastMorning = 1,
+        LastMorningOrLastEvening = 2,
+        LastMorningOrFirstOrLastEvening = 3,
+        Manual = 4,
     }
 }

@@ -78,7 +78,6 @@ namespace Zensalix.Services
                     }
                 }
 
-                CheckDownloadedExe(partFile);
                 if (File.Exists(targetExe))
                     File.Delete(targetExe);
                 File.Move(partFile, targetExe);
@@ -193,22 +192,6 @@ namespace Zensalix.Services
         }
 
         private static string PsQuote(string s) => "'" + (s ?? "").Replace("'", "''") + "'";
-
-        /// <summary>
-        /// A website error page served with status 200 would otherwise replace the program: the
-        /// file must be non-empty and start with the "MZ" mark of a Windows program.
-        /// </summary>
-        private static void CheckDownloadedExe(string file)
-        {
-            var info = new FileInfo(file);
-            if (!info.Exists || info.Length == 0)
-                throw new InvalidOperationException("ملف التحديث الذي تم تحميله فارغ.");
-            using (var fs = File.OpenRead(file))
-            {
-                if (fs.ReadByte() != 'M' || fs.ReadByte() != 'Z')
-                    throw new InvalidOperationException("الملف الذي تم تحميله ليس ملف برنامج (exe) صالحاً.");
-            }
-        }
 
         private static string Megabytes(long bytes) =>
             (bytes / (1024.0 * 1024.0)).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);

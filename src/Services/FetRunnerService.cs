@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -242,6 +243,9 @@ namespace Zensalix.Services
                 StandardErrorEncoding = Encoding.UTF8
             };
 
+            // FET's command-line engine prints its dialogs (the data it rejects) on standard output
+            // and writes no logs\errors.txt, so its output is kept for the failure message.
+            StringBuilder engineOutput = new StringBuilder();
             try
             {
                 using (Process process = Process.Start(psi))
@@ -268,6 +272,7 @@ namespace Zensalix.Services
 
                         lock (liveLock)
                         {
+                            engineOutput.AppendLine(e.Data);
                             bool changed = FetStatisticsService.TryParseStdoutLine(e.Data, live);
                             if (!changed)
                             {
@@ -321,6 +326,7 @@ namespace Zensalix.Services
                         if (cancellationToken.IsCancellationRequested)
                         {
                             TryRequestSigwrite(outputDir);
+                            TryRequestStageWrite(process);
                             // The order matters: ask for a dump, wait up to 1800 ms (nine 200 ms
                             // checks) for it to show up, read it, and only then kill the engine.
                             // Killing first would lose the partial timetable.
@@ -394,13 +400,20 @@ namespace Zensalix.Services
 
                 string log = ReadResultLog(outputDir);
                 string errorsLog = FetErrorMessageService.ReadErrorsLog(outputDir);
+                if (string.IsNullOrWhiteSpace(errorsLog))
+                {
+                    errorsLog = engineOutput.ToString();
+                }
+
                 result.ResultDirectory = FindTimetableResultDir(outputDir, inputFile);
                 result.LiveProgress = FetStatisticsService.ReadSnapshot(result.ResultDirectory, inputFile, live);
                 ReportLive(liveProgress, result.LiveProgress, true);
 
-                // Success is decided only by the text in the result log. The exit code is only
-                // used to build the failure message.
-                if (log.IndexOf("Generation successful", StringComparison.OrdinalIgnoreCase) >= 0)
+                // Success is decided only by the text in the result log ("Simulation successful" from
+                // FET's command-line engine). The exit code is only used to build the failure
+                // message.
+                if (log.IndexOf("Generation successful", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    log.IndexOf("Simulation successful", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     result.Success = true;
                     result.Message = "تم توليد الجدول بنجاح.";
@@ -459,6 +472,33 @@ namespace Zensalix.Services
             {
             }
         }
+
+        /// <summary>
+        /// FET's command-line engine has no dump trigger file: on SIGTERM it writes its current
+        /// and highest-stage timetables and exits. Outside Windows the engine is asked that way
+        /// and given up to 10 s to finish writing before it is killed.
+        /// </summary>
+        private static void TryRequestStageWrite(Process process)
+        {
+            if (process == null || Environment.OSVersion.Platform != PlatformID.Unix)
+            {
+                return;
+            }
+
+            try
+            {
+                if (!process.HasExited && SysKill(process.Id, 15) == 0)
+                {
+                    process.WaitForExit(10000);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        [DllImport("libc", EntryPoint = "kill", SetLastError = true)]
+        private static extern int SysKill(int pid, int signal);
 
         private static void RefreshLiveFromDump(string outputDir, string inputFile, FetLiveProgress live, object liveLock)
         {

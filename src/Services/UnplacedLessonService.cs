@@ -709,7 +709,7 @@ namespace Zensalix.Services
         private static int PreferredRoomType(string subject)
         {
             string s = subject ?? string.Empty;
-            if (s.IndexOf("رياض", StringComparison.Ordinal) >= 0) return 4;
+            if (s.IndexOf("رياض", StringComparison.Ordinal) >= 0 && s.IndexOf("رياضيات", StringComparison.Ordinal) < 0) return 4;
             if (s.IndexOf("فنية", StringComparison.Ordinal) >= 0 || s.IndexOf("تشكيل", StringComparison.Ordinal) >= 0)
             {
                 var extra = ExtraConstraintsService.Load();

@@ -253,8 +253,10 @@ namespace TelvoroWebsite
                 foreach (var c in lessons)
                 {
                     sb.Append(Text(c, "day_name")).Append(" — ").Append(Text(c, "hour_name")).Append(": ")
-                      .Append(Text(c, "subject")).Append(" · ").Append(Text(c, "students"))
-                      .Append(" · ").Append(Text(c, "room")).Append("\r\n");
+                      .Append(Text(c, "subject")).Append(" · ").Append(Text(c, "students"));
+                    if (Text(c, "room").Length > 0)
+                        sb.Append(" · ").Append(Text(c, "room"));
+                    sb.Append("\r\n");
                 }
 
                 var file = Text(t, "external_id") + "_" + to + ".eml";

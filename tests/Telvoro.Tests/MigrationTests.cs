@@ -22,7 +22,7 @@ namespace Zensalix.Tests
                 "[Teachers]\r\nCount=1\r\nT1_Id=7\r\nT1_Name=أحمد بن علي\r\nT1_Phone=0550123456\r\n", utf8);
             File.WriteAllText(AppPaths.TimetableIni,
                 "[Timetable]\r\nCount=1\r\nC1_Kind=0\r\nC1_Name=1م1\r\nC1_Day=الأحد\r\nC1_Hour=08:00\r\n" +
-                "C1_Subject=رياضيات\r\nC1_Teacher=أحمد بن علي\r\n", utf8);
+                "C1_Subject=الرياضيات\r\nC1_Teacher=أحمد بن علي\r\n", utf8);
             try
             {
                 // A new database made with the old files beside the program, as at first start.
@@ -35,7 +35,7 @@ namespace Zensalix.Tests
                 Assert.Equal("أحمد بن علي", teacher.Name);
                 var cell = Assert.Single(TimetableService.Load(), c => c.Kind == TimetableKind.Group);
                 Assert.Equal("1م1", cell.Name);
-                Assert.Equal("رياضيات", cell.Subject);
+                Assert.Equal("الرياضيات", cell.Subject);
                 Assert.Equal(7, cell.TeacherId);
                 foreach (var path in IniPaths)
                 {

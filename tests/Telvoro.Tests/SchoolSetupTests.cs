@@ -20,7 +20,7 @@ namespace Zensalix.Tests
 
             // No institution row yet: blank details, never null, so the header shows the fallback.
             Assert.Equal(string.Empty, InstitutionService.Load().Name);
-            Assert.Contains("3.0", AppVersionService.GetDisplayVersion());
+            Assert.Equal("3.0.0", AppVersionService.GetDisplayVersion());
             // The update banner shows when CompareVersions(latest, current) > 0.
             Assert.True(AppVersionService.CompareVersions("3.10.0", "3.9.5") > 0);
             Assert.False(AppVersionService.CompareVersions("3.0.0", "3.0.1") > 0);

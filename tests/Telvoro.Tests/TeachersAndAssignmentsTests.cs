@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ClosedXML.Excel;
 using Zensalix.Models;
 using Zensalix.Services;
 using Zensalix.Services.Access;
@@ -230,6 +231,29 @@ namespace Zensalix.Tests
                         given += entry.ScheduleUnits;
                 }
                 Assert.Equal(needed, given);
+            }
+        }
+
+        [Fact]
+        public void ExcelExportWritesOneRowPerAssignment()
+        {
+            TestDb.Fresh();
+            Assert.Throws<InvalidOperationException>(() => AssignmentPrintExportService.ExportExcel(null));
+            SchoolDataService.SaveTeachers(new List<Teacher> { NewTeacher(1, "أحمد", 4), NewTeacher(2, "بشير", 0) });
+            SchoolDataService.SaveAssignments(new List<Assignment>
+            {
+                new Assignment { TeacherId = 2, LevelIndex = 1, GroupNum = 2, SubjectIndex = 0 },
+                new Assignment { TeacherId = 1, LevelIndex = 0, GroupNum = 1, SubjectIndex = 4 },
+            });
+
+            // ExportAssignmentsExcel_Click
+            var path = AssignmentPrintExportService.ExportExcel(null);
+
+            using (var wb = new XLWorkbook(path))
+            {
+                var rows = wb.Worksheet(1).RowsUsed().Skip(1)
+                    .Select(r => string.Join("|", Enumerable.Range(1, 5).Select(c => r.Cell(c).GetString())));
+                Assert.Equal(new[] { "أحمد|السنة الأولى متوسط|1م1|الرياضيات|5", "بشير|السنة الثانية متوسط|2م2|اللغة العربية|6" }, rows);
             }
         }
 

@@ -38,22 +38,38 @@ namespace Zensalix.Tests
             return site;
         }
 
-        /// <summary>Three teachers, two with an address; each teacher has a lesson in his own and in the group's timetable.</summary>
-        private static void SmallSchool()
+        /// <summary>
+        /// TestSchool's small school with the first two teachers given an address (MailPage's
+        /// contacts), and unless told otherwise a saved timetable: one lesson per assignment, each
+        /// at its own hour, in the group's and the teacher's timetables.
+        /// </summary>
+        private static List<Teacher> SmallSchool(bool withTimetable = true)
         {
-            SchoolDataService.SaveTeachers(new List<Teacher>
-            {
-                new Teacher { Name = "أحمد بن علي", Email = "ahmed@school.example" },
-                new Teacher { Name = "فاطمة الزهراء", Email = "fatima@school.example" },
-                new Teacher { Name = "يوسف قاسم" }
-            });
+            TestSchool.BuildSmall();
+            var teachers = SchoolDataService.LoadTeachers();
+            teachers[0].Email = "t1@school.example";
+            teachers[1].Email = "t2@school.example";
+            SchoolDataService.SaveTeachers(teachers);
+            if (!withTimetable)
+                return teachers;
+
+            var groups = SchoolDataService.BuildGroups(SchoolDataService.LoadGroupCounts());
             var cells = new List<TimetableCell>();
-            foreach (var (name, subject, hour) in new[] { ("أحمد بن علي", "رياضيات", "08:00"), ("فاطمة الزهراء", "لغة عربية", "09:00"), ("يوسف قاسم", "تاريخ", "10:00") })
+            foreach (var a in SchoolDataService.LoadAssignments())
             {
-                cells.Add(new TimetableCell { Kind = TimetableKind.Group, Name = "1م1", DayName = "الأحد", HourName = hour, Subject = subject, Teacher = name, Students = "1م1" });
-                cells.Add(new TimetableCell { Kind = TimetableKind.Teacher, Name = name, DayName = "الأحد", HourName = hour, Subject = subject, Teacher = name, Students = "1م1" });
+                var group = groups.First(g => g.LevelIndex == a.LevelIndex && g.GroupNum == a.GroupNum).Code;
+                var teacher = teachers.First(t => t.Id == a.TeacherId).Name;
+                var hour = "H" + (cells.Count / 2 + 1);
+                foreach (var kind in new[] { TimetableKind.Group, TimetableKind.Teacher })
+                    cells.Add(new TimetableCell
+                    {
+                        Kind = kind, Name = kind == TimetableKind.Group ? group : teacher, DayName = "الأحد", HourName = hour,
+                        Subject = SchoolConstants.SubjectNames[a.SubjectIndex], SubjectId = a.SubjectIndex,
+                        Teacher = teacher, TeacherId = a.TeacherId, Students = group
+                    });
             }
             TimetableService.Save(cells);
+            return teachers;
         }
 
         [Fact]
@@ -92,20 +108,20 @@ namespace Zensalix.Tests
             TestDb.Fresh();
             using (var site = StartSite())
             {
-                SchoolDataService.SaveTeachers(new List<Teacher> { new Teacher { Name = "أحمد بن علي" } });
+                SmallSchool(withTimetable: false);
                 var refused = TelvoroWebsiteService.SyncAll(Account, null);
                 Assert.False(refused.Success);
                 Assert.Null(site.LastSync(Email));
 
-                SmallSchool();
+                var teachers = SmallSchool();
                 var result = TelvoroWebsiteService.SyncAll(Account, null);
 
                 Assert.True(result.Success, result.Message);
-                Assert.Equal(3, result.TeachersCount);
+                Assert.Equal(teachers.Count, result.TeachersCount);
                 Assert.Equal(TimetableService.Load().Count, result.TimetableCellsCount);
                 var held = site.LastSync(Email);
                 var names = ((object[])held["teachers"]).Cast<Dictionary<string, object>>().Select(t => (string)t["name"]);
-                Assert.Equal(new[] { "أحمد بن علي", "فاطمة الزهراء", "يوسف قاسم" }, names);
+                Assert.Equal(teachers.Select(t => t.Name), names);
                 Assert.Equal(result.TimetableCellsCount, ((object[])held["timetable_cells"]).Length);
             }
         }
@@ -114,21 +130,23 @@ namespace Zensalix.Tests
         public void SendMailLeavesOneMessageForEachTeacherWithAnAddress()
         {
             TestDb.Fresh();
-            SmallSchool();
+            var teachers = SmallSchool();
             using (StartSite())
             {
                 var result = TelvoroWebsiteService.SyncAndSendTeachersMail(Account, "", "", null);
 
                 Assert.True(result.Success, result.Message);
                 Assert.Equal(2, result.SentCount);
-                Assert.Equal(1, result.SkippedCount);
+                Assert.Equal(teachers.Count - 2, result.SkippedCount);
                 var mails = Directory.GetFiles(MailDir).Select(File.ReadAllText).ToList();
                 Assert.Equal(2, mails.Count);
-                var ahmed = Assert.Single(mails, m => m.Contains("To: ahmed@school.example"));
-                Assert.Contains("رياضيات", ahmed);
-                Assert.DoesNotContain("لغة عربية", ahmed);
-                Assert.Single(mails, m => m.Contains("To: fatima@school.example") && m.Contains("لغة عربية"));
-                Assert.DoesNotContain(mails, m => m.Contains("تاريخ"));
+                var lessons = TimetableService.Load().Where(c => c.Kind == TimetableKind.Teacher).ToList();
+                foreach (var t in teachers.Take(2))
+                {
+                    var mail = Assert.Single(mails, m => m.Contains("To: " + t.Email));
+                    foreach (var c in lessons)
+                        Assert.Equal(c.TeacherId == t.Id, mail.Contains("الأحد — " + c.HourName + ":"));
+                }
             }
         }
 
