@@ -267,7 +267,9 @@ namespace Zensalix.Services
             if (text.IndexOf("المدرس", StringComparison.Ordinal) < 0 &&
                 text.IndexOf("Teacher", StringComparison.OrdinalIgnoreCase) < 0) return false;
 
-            string teacher = MatchOne(text, @"المدرس\s+(.+?)(?:\s+له|\s+لا|\s*$)");
+            // FET's command line words it "… للمدرس <name>، لأن المدرس مقيد …".
+            string teacher = MatchOne(text, @"للمدرس\s+([^،,]+?)\s*[،,]")
+                             ?? MatchOne(text, @"المدرس\s+(.+?)(?:\s+له|\s+لا|\s*$)");
             issue = new ParsedIssue
             {
                 GroupKey = "TeacherNA|" + teacher,

@@ -510,6 +510,7 @@ namespace Zensalix.Services
 
             if (string.IsNullOrEmpty(stageDir))
             {
+                RefreshLiveFromLog(outputDir, live, liveLock);
                 return;
             }
 
@@ -519,6 +520,32 @@ namespace Zensalix.Services
                 live.MergeBetter(snapshot);
                 live.ResultDirectory = stageDir;
                 live.StatusLine = FetStatisticsService.FormatLiveStatus(live);
+            }
+        }
+
+        /// <summary>
+        /// FET's command line writes no stage folder until it stops, but appends each new most
+        /// activities placed to logs\max_placed_activities.txt; its last line updates the live
+        /// counts.
+        /// </summary>
+        private static void RefreshLiveFromLog(string outputDir, FetLiveProgress live, object liveLock)
+        {
+            try
+            {
+                string log = Path.Combine(outputDir, "logs", "max_placed_activities.txt");
+                string last = File.Exists(log)
+                    ? File.ReadLines(log, Encoding.UTF8).LastOrDefault(l => !string.IsNullOrWhiteSpace(l))
+                    : null;
+                if (last != null)
+                {
+                    lock (liveLock)
+                    {
+                        FetStatisticsService.TryParseStdoutLine(last, live);
+                    }
+                }
+            }
+            catch
+            {
             }
         }
 
@@ -549,6 +576,9 @@ namespace Zensalix.Services
                 return;
             }
 
+            // An engine still running is first asked to write its stages, so a stop never loses
+            // the best stage reached.
+            TryRequestStageWrite(process);
             try
             {
                 if (!process.HasExited)

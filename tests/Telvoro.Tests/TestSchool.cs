@@ -8,9 +8,10 @@ namespace Zensalix.Tests
     /// <summary>
     /// A small school in the database, saved through the services the set-up pages call: two
     /// levels (two groups in the first year, one in the second), one teacher per subject of the
-    /// official curriculum, every group assigned, three classrooms plus a computer room, a lab and
-    /// a sports hall, each group in its own classroom. The official schedule and curriculum are
-    /// the ones AccessDb.EnsureReady seeds. The engine solves it in a few seconds.
+    /// official curriculum, every group assigned, three classrooms plus a computer room, two labs
+    /// (the halves of a group have their science practicals side by side) and a sports hall, each
+    /// group in its own classroom. The official schedule and curriculum are the ones
+    /// AccessDb.EnsureReady seeds. The engine solves it in about a second.
     /// </summary>
     internal static class TestSchool
     {
@@ -42,7 +43,7 @@ namespace Zensalix.Tests
 
             // RoomsPage: room counts per type, then each group in its own classroom.
             RoomTypeConfig[] configs = FacilityService.LoadRoomTypeConfigs();
-            int[] roomCounts = { 3, 1, 1, 0, 1 };
+            int[] roomCounts = { 3, 1, 2, 0, 1 };
             for (int i = 0; i < configs.Length; i++)
                 configs[i].Count = roomCounts[i];
             List<Room> rooms = FacilityService.SyncRoomsFromConfigs(configs, FacilityService.LoadRooms());
