@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -18,14 +19,13 @@ namespace Zensalix.Tests
         {
             TestDb.Fresh();
             TestSchool.BuildSmall();
-            int teacherCount = SchoolDataService.LoadTeachers().Count;
-            int assignmentCount = SchoolDataService.LoadAssignments().Count;
+            string[] assigned = AssignedNames();
             Assert.True(FetExportService.Generate(AppPaths.CurrentFet, out string message), message);
             // The results go outside the work folder, which the wipe below deletes.
             string outputDir = Path.Combine(AppPaths.AppDirectory, "fet-import-output");
             if (Directory.Exists(outputDir))
                 Directory.Delete(outputDir, true);
-            FetRunResult run = FetRunnerService.Run(AppPaths.CurrentFet, 120, CancellationToken.None, outputDir, null);
+            FetRunResult run = FetRunnerService.Run(AppPaths.CurrentFet, 0, CancellationToken.None, outputDir, FetRandomSeed.Create(1), 1);
             Assert.True(run.Success, run.Message);
             string picked = Directory.GetFiles(run.ResultDirectory, "*_subgroups.xml").Single();
 
@@ -42,11 +42,24 @@ namespace Zensalix.Tests
 
             Assert.True(result.Success, result.Message);
             Assert.Equal(new[] { 2, 1, 0, 0 }, SchoolDataService.LoadGroupCounts());
-            Assert.Equal(teacherCount, SchoolDataService.LoadTeachers().Count);
-            Assert.Equal(assignmentCount, SchoolDataService.LoadAssignments().Count);
-            var groupCells = TimetableService.Load().Where(c => c.Kind == TimetableKind.Group).ToList();
-            Assert.Equal(result.LessonCount, groupCells.Count);
-            Assert.Equal(3, groupCells.Select(c => c.Name).Distinct().Count());
+            Assert.Equal(assigned, AssignedNames());
+            ScheduleConfig schedule = ScheduleService.Load();
+            string[] days = schedule.Days.Take(schedule.DayCount).Where(d => d != null && d.Active).Select(d => d.Name).ToArray();
+            string[] hours = schedule.Hours.Take(schedule.HourCount).Where(h => h != null && h.Active).Select(h => h.Name).ToArray();
+            var lessons = TimetableService.Load().Where(c => c.Kind == TimetableKind.Group).ToList();
+            Assert.Equal(result.LessonCount, lessons.Count);
+            Assert.Equal(new[] { "1م1", "1م2", "2م1" },
+                lessons.Select(c => TimetableService.ParentGroupName(c.Name)).Distinct().OrderBy(n => n).ToArray());
+            Assert.All(lessons, c => Assert.True(days.Contains(c.DayName) && hours.Contains(c.HourName), c.DayName + " " + c.HourName));
+        }
+
+        /// <summary>"level/group/subject/teacher name" of every assignment, sorted.</summary>
+        private static string[] AssignedNames()
+        {
+            List<Teacher> teachers = SchoolDataService.LoadTeachers();
+            return SchoolDataService.LoadAssignments()
+                .Select(a => a.LevelIndex + "/" + a.GroupNum + "/" + a.SubjectIndex + "/" + SchoolDataService.TeacherNameById(teachers, a.TeacherId))
+                .OrderBy(s => s, System.StringComparer.Ordinal).ToArray();
         }
 
         [Fact]
