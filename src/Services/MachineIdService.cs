@@ -20,8 +20,7 @@ namespace Zensalix.Services
             var raw = (Environment.MachineName ?? "").Trim().ToUpperInvariant() + "|" + ReadOsMachineGuid();
             using var sha = SHA256.Create();
             var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(raw));
-            var hex = BitConverter.ToString(bytes).Replace("-", "").Substring(0, 16).ToUpperInvariant();
-            return hex.Substring(0, 4) + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4) + "-" + hex.Substring(12, 4);
+            return ActivationService.FormatCode(BitConverter.ToString(bytes).Replace("-", "").Substring(0, 16));
         }
 
         /// <summary>
