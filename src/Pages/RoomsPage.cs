@@ -1300,6 +1300,8 @@ namespace Zensalix.Pages
                 return;
             }
 
+            // Rooms another group already holds are skipped, as the manual lists mark them taken.
+            var free = factory.Where(r => !_assigns.Any(a => a.RoomId == r.Id)).ToList();
             var idx = 0;
             foreach (var g in _groups)
             {
@@ -1309,12 +1311,12 @@ namespace Zensalix.Pages
                 {
                     continue;
                 }
-                // Teaching rooms are handed out in list order to unset groups in _groups order,
+                // Free teaching rooms are handed out in list order to unset groups in _groups order,
                 // and every group after the rooms run out becomes moving. For example, 3 unset
-                // groups and 2 teaching rooms give rooms to the first two and -1 to the third.
-                if (idx < factory.Count)
+                // groups and 2 free teaching rooms give rooms to the first two and -1 to the third.
+                if (idx < free.Count)
                 {
-                    FacilityService.SetGroupRoomId(_assigns, g.LevelIndex, g.GroupNum, factory[idx].Id);
+                    FacilityService.SetGroupRoomId(_assigns, g.LevelIndex, g.GroupNum, free[idx].Id);
                     idx++;
                 }
                 else

@@ -725,7 +725,9 @@ namespace Zensalix.Pages
                 ZensalixDialog.Warning(string.IsNullOrWhiteSpace(err) ? "تعذر حذف التوليد." : err, "حصة");
                 return;
             }
-            // Reloading picks a new active generation and selected index after the delete.
+            // Reloading picks a new active generation and selected index after the delete. The
+            // deleted generation's baseline is dropped, so the one now shown is captured instead.
+            _baselineCells = new List<TimetableCell>();
             LoadGenerationsUi();
             RefreshEntities();
             SetStatus("تم حذف التوليد.", false);

@@ -25,7 +25,7 @@ namespace Zensalix.Services
         /// Writes the download to targetExe + ".part" and renames it to targetExe only when it is
         /// complete, so a broken download never leaves a half file under the final name. Progress
         /// gets one Arabic status line per whole percent (or per megabyte when the size is not
-        /// sent). Throws on an HTTP error, an empty file or a file that is not a Windows program.
+        /// sent). Throws on an HTTP error; what the file holds is not checked.
         /// </summary>
         public static async Task DownloadUpdateAsync(
             string url,

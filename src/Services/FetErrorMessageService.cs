@@ -232,7 +232,8 @@ namespace Zensalix.Services
             if (needed <= 0) needed = MatchInt(text, @"العدد الاجمالي للساعات.*?هو\s+(\d+)");
             int avail = MatchInt(text, @"(\d+)\s*فترة");
             if (avail <= 0) avail = MatchInt(text, @"الفترات المتاحة هو،.*?،\s*(\d+)");
-            string group = MatchOne(text, @"المجموعة الفرعية\s+(\S+)");
+            // FET's command line words it "… للمجموعة الفرعية <name>، لأن …".
+            string group = MatchOne(text, @"للمجموعة الفرعية\s+([^\s،,]+)\s*[،,]");
 
             issue = new ParsedIssue
             {

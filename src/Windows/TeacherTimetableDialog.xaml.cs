@@ -383,12 +383,12 @@ namespace Zensalix.Windows
 
         private static string FormatCells(IList<TimetableCell> cells)
         {
-            // Cells are merged by trimmed subject, ignoring case. Only the first cell's students
-            // and room appear for a subject, even when several cells share it.
+            // Cells are merged by trimmed subject, ignoring case. Only one cell's students and
+            // room appear for a subject: the Teacher-kind row if one exists, else the first cell.
             List<TimetableCell> unique = cells
                 .Where(c => c != null && !string.IsNullOrWhiteSpace(c.Subject))
                 .GroupBy(c => c.Subject.Trim(), StringComparer.OrdinalIgnoreCase)
-                .Select(g => g.First())
+                .Select(g => g.FirstOrDefault(c => c.Kind == TimetableKind.Teacher) ?? g.First())
                 .ToList();
 
             return string.Join(Environment.NewLine, unique.Select(c =>
