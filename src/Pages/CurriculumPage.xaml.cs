@@ -90,6 +90,7 @@ namespace Zensalix.Pages
             }
             else if (_table != null)
             {
+                SaveCurrentLevelToTable();
                 LoadLevel(_levelIndex);
                 HighlightLevelChips();
             }
@@ -204,7 +205,7 @@ namespace Zensalix.Pages
         private void CurriculumRow_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Coef edits do not trigger this. They reach the table only on the next
-            // SaveCurrentLevelToTable, which runs on another edit, a level switch or a save.
+            // SaveCurrentLevelToTable, which runs on another edit, a level or mode switch, or a save.
             if (e.PropertyName == "NbCr" || e.PropertyName == "NbTd" || e.PropertyName == "NbTp" || e.PropertyName == "HasRattrapage")
             {
                 SaveCurrentLevelToTable();
