@@ -168,11 +168,14 @@ namespace Zensalix.Services.Access
         /// </summary>
         public static int Execute(string sql, params SQLiteParameter[] parameters)
         {
-            SQLiteConnection conn = Open();
-            using (var cmd = NewCommand(sql, conn))
+            lock (Gate)
             {
-                BindPositional(cmd, parameters);
-                return cmd.ExecuteNonQuery();
+                SQLiteConnection conn = Open();
+                using (var cmd = NewCommand(sql, conn))
+                {
+                    BindPositional(cmd, parameters);
+                    return cmd.ExecuteNonQuery();
+                }
             }
         }
 
@@ -187,25 +190,31 @@ namespace Zensalix.Services.Access
 
         public static object Scalar(string sql, params SQLiteParameter[] parameters)
         {
-            SQLiteConnection conn = Open();
-            using (var cmd = NewCommand(sql, conn))
+            lock (Gate)
             {
-                BindPositional(cmd, parameters);
-                return cmd.ExecuteScalar();
+                SQLiteConnection conn = Open();
+                using (var cmd = NewCommand(sql, conn))
+                {
+                    BindPositional(cmd, parameters);
+                    return cmd.ExecuteScalar();
+                }
             }
         }
 
         public static DataTable Query(string sql, params SQLiteParameter[] parameters)
         {
-            SQLiteConnection conn = Open();
-            using (var cmd = NewCommand(sql, conn))
+            lock (Gate)
             {
-                BindPositional(cmd, parameters);
-                using (var ad = new SQLiteDataAdapter(cmd))
+                SQLiteConnection conn = Open();
+                using (var cmd = NewCommand(sql, conn))
                 {
-                    var dt = new DataTable();
-                    ad.Fill(dt);
-                    return dt;
+                    BindPositional(cmd, parameters);
+                    using (var ad = new SQLiteDataAdapter(cmd))
+                    {
+                        var dt = new DataTable();
+                        ad.Fill(dt);
+                        return dt;
+                    }
                 }
             }
         }
@@ -216,18 +225,21 @@ namespace Zensalix.Services.Access
         /// </summary>
         public static void RunInTransaction(Action<SQLiteConnection, SQLiteTransaction> action)
         {
-            SQLiteConnection conn = Open();
-            using (var tx = conn.BeginTransaction())
+            lock (Gate)
             {
-                try
+                SQLiteConnection conn = Open();
+                using (var tx = conn.BeginTransaction())
                 {
-                    action(conn, tx);
-                    tx.Commit();
-                }
-                catch
-                {
-                    try { tx.Rollback(); } catch { }
-                    throw;
+                    try
+                    {
+                        action(conn, tx);
+                        tx.Commit();
+                    }
+                    catch
+                    {
+                        try { tx.Rollback(); } catch { }
+                        throw;
+                    }
                 }
             }
         }
@@ -286,14 +298,17 @@ namespace Zensalix.Services.Access
         {
             try
             {
-                SQLiteConnection conn = OpenRaw();
-                if (!TableExists(conn, "AppMeta")) return defaultValue;
-                using (var cmd = NewCommand("SELECT MetaValue FROM AppMeta WHERE MetaKey=?", conn))
+                lock (Gate)
                 {
-                    BindPositional(cmd, P("@k", key ?? ""));
-                    object o = cmd.ExecuteScalar();
-                    if (o == null || o == DBNull.Value) return defaultValue;
-                    return Convert.ToString(o) ?? defaultValue;
+                    SQLiteConnection conn = OpenRaw();
+                    if (!TableExists(conn, "AppMeta")) return defaultValue;
+                    using (var cmd = NewCommand("SELECT MetaValue FROM AppMeta WHERE MetaKey=?", conn))
+                    {
+                        BindPositional(cmd, P("@k", key ?? ""));
+                        object o = cmd.ExecuteScalar();
+                        if (o == null || o == DBNull.Value) return defaultValue;
+                        return Convert.ToString(o) ?? defaultValue;
+                    }
                 }
             }
             catch { return defaultValue; }
@@ -305,16 +320,19 @@ namespace Zensalix.Services.Access
         /// </summary>
         public static void SetMeta(string key, string value)
         {
-            SQLiteConnection conn = OpenRaw();
-            using (var del = NewCommand("DELETE FROM AppMeta WHERE MetaKey=?", conn))
+            lock (Gate)
             {
-                BindPositional(del, P("@k", key ?? ""));
-                del.ExecuteNonQuery();
-            }
-            using (var ins = NewCommand("INSERT INTO AppMeta (MetaKey, MetaValue) VALUES (?, ?)", conn))
-            {
-                BindPositional(ins, P("@k", key ?? ""), P("@v", value ?? ""));
-                ins.ExecuteNonQuery();
+                SQLiteConnection conn = OpenRaw();
+                using (var del = NewCommand("DELETE FROM AppMeta WHERE MetaKey=?", conn))
+                {
+                    BindPositional(del, P("@k", key ?? ""));
+                    del.ExecuteNonQuery();
+                }
+                using (var ins = NewCommand("INSERT INTO AppMeta (MetaKey, MetaValue) VALUES (?, ?)", conn))
+                {
+                    BindPositional(ins, P("@k", key ?? ""), P("@v", value ?? ""));
+                    ins.ExecuteNonQuery();
+                }
             }
         }
 
