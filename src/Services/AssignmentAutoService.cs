@@ -356,6 +356,7 @@ namespace Zensalix.Services
             // Hours of 8 and 7 give a target of 7.5 and a cost of 0.5.
             int totalHours = loads.Sum(l => l.Hours);
             double target = (double)totalHours / n;
+            int wantLevels = Math.Min(MaxLevelsPerTeacher, loads.SelectMany(l => l.OwnedSlots).Select(s => s.Level).Distinct().Count());
 
             Func<double> cost = () =>
             {
@@ -364,9 +365,9 @@ namespace Zensalix.Services
                 {
                     double d = l.Hours - target;
                     c += d * d;
-                    // Each teacher with groups but not exactly two levels adds 1,000,000. This
-                    // outweighs any hour imbalance.
-                    if (l.Groups > 0 && l.Levels.Count != MaxLevelsPerTeacher)
+                    // Each teacher with groups but not exactly two levels (or fewer when the subject
+                    // spans fewer levels) adds 1,000,000. This outweighs any hour imbalance.
+                    if (l.Groups > 0 && l.Levels.Count != wantLevels)
                         c += 1000000.0;
                 }
                 return c;

@@ -232,6 +232,14 @@ namespace Zensalix.Tests
                 }
                 Assert.Equal(needed, given);
             }
+
+            // Three groups of one level and two Arabic teachers: both teachers get groups.
+            SchoolDataService.SaveGroupCounts(new[] { 3, 0, 0, 0 });
+            groups = SchoolDataService.BuildGroups(SchoolDataService.LoadGroupCounts());
+            counts[0] = 2;
+            SchoolDataService.CreateTeachersFromCounts(counts, new List<Teacher>(), out teachers);
+            AssignmentAutoService.AutoAssign(assignments, teachers, groups, curriculum);
+            Assert.Equal(2, assignments.Where(a => a.SubjectIndex == 0).Select(a => a.TeacherId).Distinct().Count());
         }
 
         [Fact]
