@@ -302,9 +302,10 @@ namespace Zensalix.Services
             // At least two characters are needed because the last two are inspected below.
             if (parent.Length < 2) return false;
 
-            // A caption from HalfLabel takes precedence over the letter rules below.
+            // A caption from HalfLabel right after a digit, as in the program's own "1م3أ", takes
+            // precedence over the letter rules below.
             var caption = TimetableService.HalfLabel(parent);
-            if (!string.IsNullOrEmpty(caption))
+            if (!string.IsNullOrEmpty(caption) && char.IsDigit(parent[parent.Length - 2]))
             {
                 half = caption;
                 parent = TimetableService.ParentGroupName(parent);
@@ -328,7 +329,7 @@ namespace Zensalix.Services
 
             var m = System.Text.RegularExpressions.Regex.Match(
                 raw,
-                @"[\s_\-./]*(?:قسم|فرع|نصف|half|part|groupe|group)?[\s_\-./]*(أ|ب|A|B)$",
+                @"(?:[\s_\-./]+(?:قسم|فرع|نصف|half|part|groupe|group)?[\s_\-./]*|(?:قسم|فرع|نصف|half|part|groupe|group)[\s_\-./]*|(?<=\d))(أ|ب|A|B)$",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase
                 | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
             // m.Index > 0 guarantees some text remains as the parent, so a bare "A" is never
