@@ -313,16 +313,22 @@ namespace Zensalix.Services
         }
 
         /// <summary>
-        /// Each non-positive Id gets one more than the highest Id seen earlier in list order. For
-        /// example, Ids 0, 5, 0 become 1, 5, 6.
+        /// Each non-positive Id gets one more than the highest Id seen earlier in list order,
+        /// skipping any Id used elsewhere in the list. For example, Ids 0, 5, 0 become 1, 5, 6.
         /// </summary>
         public static void EnsureTeacherIds(List<Teacher> teachers)
         {
+            var used = new HashSet<int>(teachers.Where(x => x.Id > 0).Select(x => x.Id));
             int next = 1;
             foreach (var t in teachers)
             {
                 if (t.Id <= 0)
                 {
+                    while (used.Contains(next))
+                    {
+                        next++;
+                    }
+
                     t.Id = next++;
                 }
                 else if (t.Id >= next)
