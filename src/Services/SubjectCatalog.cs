@@ -179,11 +179,11 @@ namespace Zensalix.Services
                 compact.IndexOf("RECOVERY", StringComparison.Ordinal) >= 0)
                 return SubjectComponent.Rattrapage;
             // Compact has already removed dots and spaces, so "T.P." is found as "TP" here.
-            if (compact.IndexOf("TP", StringComparison.Ordinal) >= 0 ||
-                Regex.IsMatch(s, @"T\s*\.?\s*P", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            if (compact.Equals("TP", StringComparison.Ordinal) ||
+                Regex.IsMatch(s, @"(?<![A-Za-z])T\s*\.?\s*P(?![A-Za-z])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return SubjectComponent.Tp;
-            if (compact.IndexOf("TD", StringComparison.Ordinal) >= 0 ||
-                Regex.IsMatch(s, @"T\s*\.?\s*D", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+            if (compact.Equals("TD", StringComparison.Ordinal) ||
+                Regex.IsMatch(s, @"(?<![A-Za-z])T\s*\.?\s*D(?![A-Za-z])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return SubjectComponent.Td;
 
             return SubjectComponent.Course;
@@ -199,8 +199,8 @@ namespace Zensalix.Services
             x = Regex.Replace(x, @"(?i)travaux\s+dirig[eé]s?", " ");
             x = Regex.Replace(x, @"أعمال\s*تطبيقية", " ");
             x = Regex.Replace(x, @"أعمال\s*موجهة", " ");
-            x = Regex.Replace(x, @"(?i)T\s*\.?\s*P", " ");
-            x = Regex.Replace(x, @"(?i)T\s*\.?\s*D", " ");
+            x = Regex.Replace(x, @"(?i)(?<![A-Za-z])T\s*\.?\s*P(?![A-Za-z])", " ");
+            x = Regex.Replace(x, @"(?i)(?<![A-Za-z])T\s*\.?\s*D(?![A-Za-z])", " ");
             // Leftover separators collapse to single spaces, and the result is trimmed.
             x = Regex.Replace(x, @"[\s_\-./:()]+", " ").Trim();
             return x;
@@ -298,6 +298,14 @@ namespace Zensalix.Services
                 new[] { "12", "ART", "ARTS", "DESSIN", "DRAWING", "MUSIC", "MUSIQUE", "MUSICAL", "ARTISTIQUE", "EDUCATIONARTISTIQUE", "تشكيلية", "الرسم", "رسم", "موسيقى", "موسيقي" },
                 new[] { "13", "SPORT", "SPORTS", "EPS", "SPORTIVE", "EDUCATIONPHYSIQUE", "PHYSICAL", "PE", "بدنية", "الرياضة", "رياضة", "رياضه" }
             };
+
+            // The longest alias of 4 or more characters found inside the label wins over shorter
+            // ones from earlier rows; ties keep the earlier row.
+            int best = -1, bestLen = 0;
+            for (int i = 0; i < rows.Length; i++)
+                foreach (string a in rows[i])
+                    if (a.Length >= 4 && a.Length > bestLen && c.IndexOf(a, StringComparison.Ordinal) >= 0) { best = i; bestLen = a.Length; }
+            if (best >= 0) { subjectId = best; return true; }
 
             // Arabic aliases are written without spaces because folding removes whitespace.
             string cLocFold = FoldArabic(raw);
