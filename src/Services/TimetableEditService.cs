@@ -1064,6 +1064,7 @@ namespace Zensalix.Services
             }
 
             var seedDstHour = (seed.HourName ?? string.Empty).Trim();
+            var picks = new Dictionary<TimetableCell, Room>();
             foreach (var c in block)
             {
                 var srcHour = (c.HourName ?? string.Empty).Trim();
@@ -1071,23 +1072,33 @@ namespace Zensalix.Services
                     continue;
 
                 Room target = null;
-                // The preferred room is applied only to the cell whose source hour is the seed's
-                // hour. The other hours of the block get a room from PickRoomForTarget.
+                // The preferred room is applied only to the cells at the seed's source hour that
+                // share the seed's current room. The other cells of the block get a room from
+                // PickRoomForTarget.
                 if (preferredRoom != null
                     && !string.IsNullOrWhiteSpace(preferredRoom.Name)
-                    && string.Equals(srcHour, seedDstHour, StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(srcHour, seedDstHour, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(RoomKey(c), RoomKey(seed), StringComparison.OrdinalIgnoreCase))
                     target = preferredRoom;
 
                 target ??= PickRoomForTarget(cells, c, targetDay, dstHour, targetBlock);
                 if (target == null || string.IsNullOrWhiteSpace(target.Name))
                     return "لا توجد قاعة متاحة في أحد أزمنة الكتلة.";
 
-                // A room that is not free is still accepted when it is the room the cell already
-                // has.
-                if (!IsRoomFree(cells, targetDay, dstHour, target.Name, targetBlock)
-                    && !string.Equals(RoomKey(c), target.Name, StringComparison.OrdinalIgnoreCase))
+                // The chosen room must be free at the target hour.
+                if (!IsRoomFree(cells, targetDay, dstHour, target.Name, targetBlock))
                     return "القاعة المختارة مشغولة في أحد أزمنة الكتلة.";
 
+                picks[c] = target;
+            }
+
+            foreach (var c in block)
+            {
+                var srcHour = (c.HourName ?? string.Empty).Trim();
+                if (!hourMap.TryGetValue(srcHour, out var dstHour))
+                    continue;
+
+                var target = picks[c];
                 c.DayName = targetDay;
                 c.HourName = dstHour;
                 c.Room = target.Name.Trim();
@@ -1331,10 +1342,9 @@ namespace Zensalix.Services
             if (!string.IsNullOrWhiteSpace(want) && IsRoomFree(cells, day, hour, want, ignore))
                 return new Room { Id = seed.RoomId > 0 ? seed.RoomId : 0, Name = want };
 
-            // The current room is passed as includeRoomName, so the list contains it even when it
-            // is taken. A null result therefore only happens when the cell has no room and no
-            // catalog room is free.
-            return GetAvailableRooms(cells, day, hour, ignore, want).FirstOrDefault();
+            // Only catalog rooms that are free at the target hour are offered. A null result
+            // means no such room exists.
+            return GetAvailableRooms(cells, day, hour, ignore, null).FirstOrDefault();
         }
     }
 }

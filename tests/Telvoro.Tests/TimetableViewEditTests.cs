@@ -221,6 +221,12 @@ namespace Zensalix.Tests
             var s3 = FacilityService.LoadRooms().First(r => r.Name == "S3");
             Assert.Contains("القاعة", TimetableEditService.MoveLesson(cells, arabic, d[1], h[2], s3));
             Assert.Equal(before, SavedTimetable.Grid(cells, TimetableKind.Room, "S1"));
+
+            // 2م1's lesson put in S1, then moved to (D0, H0), where 1م1 has S1: it takes a free room.
+            var maths = SavedTimetable.Seed(cells, "2م1", d[1], h[2]);
+            Assert.Null(TimetableEditService.ChangeRoom(cells, maths, FacilityService.LoadRooms().First(r => r.Name == "S1")));
+            Assert.Null(TimetableEditService.MoveLesson(cells, maths, d[0], h[0], null));
+            Assert.Equal(before, SavedTimetable.Grid(cells, TimetableKind.Room, "S1"));
         }
 
         [Fact]
