@@ -939,6 +939,7 @@ namespace Zensalix.Services
                 return;
 
             string name = room.Name.Trim();
+            HashSet<string> movedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (TimetableCell cell in cells)
             {
                 if (cell == null) continue;
@@ -958,11 +959,15 @@ namespace Zensalix.Services
                 {
                     if (PreferredRoomType(cell) == 0 || string.IsNullOrWhiteSpace(cell.Room))
                     {
+                        if (!string.IsNullOrWhiteSpace(cell.Room) && !string.Equals(cell.Room.Trim(), name, StringComparison.OrdinalIgnoreCase))
+                            movedKeys.Add(RoomCellKey(cell));
                         cell.Room = name;
                         cell.RoomId = room.Id;
                     }
                 }
             }
+            if (movedKeys.Count > 0)
+                cells.RemoveAll(c => c != null && c.Kind == TimetableKind.Room && movedKeys.Contains(RoomCellKey(c)));
         }
 
         private static bool NeedsRoom(TimetableCell cell)

@@ -39,6 +39,22 @@ namespace Zensalix.Tests
             TimetableService.Save(cells);
             Assert.Single(TimetableGenerationStore.LoadSummaries());
             Assert.Equal(cells.Count, TimetableService.Load().Count);
+
+            // 2م1 without a fixed room has two Arabic hours in S3 while 1م1 is at sports: the
+            // block moves to 1م1's S1, and S3 no longer shows it.
+            SavedTimetable.BuildSchool();
+            var assigns = FacilityService.LoadGroupRoomAssigns();
+            FacilityService.SetGroupRoomId(assigns, 1, 1, 0);
+            FacilityService.SaveGroupRoomAssigns(assigns);
+            string[] d = SavedTimetable.D, h = SavedTimetable.H;
+            string sport = SchoolConstants.SubjectNames[13];
+            cells = SavedTimetable.Lesson("1", "2م1", SavedTimetable.Ar, "S3", 0, d[0], h[0])
+                .Concat(SavedTimetable.Lesson("1", "2م1", SavedTimetable.Ar, "S3", 0, d[0], h[1]))
+                .Concat(SavedTimetable.Lesson("2", "1م1", "أستاذ " + sport, "SP1", 13, d[0], h[0]))
+                .Concat(SavedTimetable.Lesson("2", "1م1", "أستاذ " + sport, "SP1", 13, d[0], h[1])).ToList();
+            TimetableService.RemapImportedCells(cells);
+            Assert.Empty(SavedTimetable.Grid(cells, TimetableKind.Room, "S3"));
+            Assert.Equal(2, SavedTimetable.Grid(cells, TimetableKind.Room, "S1").Length);
         }
 
         [Fact]

@@ -39,7 +39,7 @@ namespace Zensalix.Tests
             .Concat(Lesson("3", "1م2", Ar, "S2", 0, D[1], H[0]))
             .Concat(Lesson("4", "2م1", Ma, "S3", 4, D[1], H[2])).ToList();
 
-        private static IEnumerable<TimetableCell> Lesson(string id, string group, string teacher, string room, int subject, string day, string hour)
+        internal static IEnumerable<TimetableCell> Lesson(string id, string group, string teacher, string room, int subject, string day, string hour)
         {
             foreach (var kind in new[] { TimetableKind.Group, TimetableKind.Teacher, TimetableKind.Room })
                 yield return new TimetableCell
