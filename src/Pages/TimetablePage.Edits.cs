@@ -7,33 +7,32 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
+using Zensalix.Models;
 using Zensalix.Services;
 using Zensalix.Views;
 using Zensalix.Windows;
 
 namespace Zensalix.Pages
 {
-    public partial class TimetablePage : PageBase, IComponentConnector
+    public partial class TimetablePage : PageBase
     {
         private void ClearSubjectHighlight()
         {
             bool changed = !string.IsNullOrWhiteSpace(_highlightedSubject);
-            _highlightedSubject = (string)null;
+            _highlightedSubject = null;
             foreach (Border border in _lessonBorders)
             {
-                ((UIElement)border).Opacity = 1.0;
-                ((FrameworkElement)border).Effect = (Effect)null;
-                TimetablePage.LessonCellInfo tag = ((FrameworkElement)border).Tag as TimetablePage.LessonCellInfo;
+                border.Opacity = 1.0;
+                border.Effect = null;
+                LessonCellInfo tag = border.Tag as LessonCellInfo;
                 if (tag != null)
                 {
                     if (tag.DashFrame != null)
                         tag.DashFrame.Visibility = Visibility.Collapsed;
-                    ((Border)border).BorderBrush = tag.BaseBorderBrush ?? _normalCellBorder;
-                    ((Border)border).BorderThickness = tag.BaseBorderThickness.Equals(default(Thickness)) ? new Thickness(1.0) : tag.BaseBorderThickness;
+                    border.BorderBrush = tag.BaseBorderBrush ?? _normalCellBorder;
+                    border.BorderThickness = tag.BaseBorderThickness.Equals(default(Thickness)) ? new Thickness(1.0) : tag.BaseBorderThickness;
                 }
             }
             UpdateActionBarsVisibility();
@@ -46,11 +45,11 @@ namespace Zensalix.Pages
 
         private static string GetBaseSubjectName(string subject)
         {
-            string str1 = (subject ?? string.Empty).Trim();
+            string name = (subject ?? string.Empty).Trim();
             // Null or blank input gives an empty string.
-            if (string.IsNullOrEmpty(str1))
+            if (string.IsNullOrEmpty(name))
                 return string.Empty;
-            foreach (string str2 in new string[6]
+            foreach (string prefix in new[]
             {
         "أعمال موجهة",
         "اعمال موجهة",
@@ -63,33 +62,33 @@ namespace Zensalix.Pages
                 // Only the first matching prefix is removed, ordinal and case-insensitive, along
                 // with any leading spaces, hyphens, en dashes or colons after it. The list order
                 // therefore decides which prefix wins.
-                if (str1.StartsWith(str2, StringComparison.OrdinalIgnoreCase))
+                if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    str1 = str1.Substring(str2.Length).TrimStart(' ', '-', '–', ':');
+                    name = name.Substring(prefix.Length).TrimStart(' ', '-', '–', ':');
                     break;
                 }
             }
-            return str1;
+            return name;
         }
 
-        private List<int> CollectUnsavedIds(IList<Zensalix.Models.TimetableCell> cells)
+        private List<int> CollectUnsavedIds(IList<TimetableCell> cells)
         {
-            List<int> intList = new List<int>();
+            List<int> ids = new List<int>();
             // Returns an empty list for null cells, or when nothing is unsaved, without scanning.
             if (cells == null || _unsavedInsertedActivityIds.Count == 0)
-                return intList;
-            foreach (Zensalix.Models.TimetableCell cell in (IEnumerable<Zensalix.Models.TimetableCell>)cells)
+                return ids;
+            foreach (TimetableCell cell in cells)
             {
                 if (cell != null && !string.IsNullOrWhiteSpace(cell.ActivityId))
                 {
-                    int result;
+                    int id;
                     // Only positive numeric ids that are still in the unsaved set are returned.
                     // Each id appears once, in the order it is first found.
-                    if (int.TryParse(cell.ActivityId.Trim(), out result) && result > 0 && _unsavedInsertedActivityIds.Contains(result) && !intList.Contains(result))
-                        intList.Add(result);
+                    if (int.TryParse(cell.ActivityId.Trim(), out id) && id > 0 && _unsavedInsertedActivityIds.Contains(id) && !ids.Contains(id))
+                        ids.Add(id);
                 }
             }
-            return intList;
+            return ids;
         }
 
         private static bool GroupHasMissing(GroupCompletionInfo info)
@@ -119,7 +118,7 @@ namespace Zensalix.Pages
                 return _lastResultDirectory;
             // The active generation is preferred, then the first one. A directory found this way
             // is cached for later calls.
-            TimetableGenerationInfo generation = _generations == null ? null : (_generations.FirstOrDefault<TimetableGenerationInfo>((Func<TimetableGenerationInfo, bool>)(g => g.IsActive)) ?? _generations.FirstOrDefault<TimetableGenerationInfo>());
+            TimetableGenerationInfo generation = _generations == null ? null : (_generations.FirstOrDefault(g => g.IsActive) ?? _generations.FirstOrDefault());
             if (generation != null && !string.IsNullOrWhiteSpace(generation.ResultDirectory) && Directory.Exists(generation.ResultDirectory))
             {
                 _lastResultDirectory = generation.ResultDirectory;
@@ -138,13 +137,13 @@ namespace Zensalix.Pages
                 return;
             if (hasMissing)
             {
-                ((Border)TimetableFrameBorder).BorderBrush = (Brush)new SolidColorBrush(Color.FromRgb((byte)220, (byte)38, (byte)38));
-                ((Border)TimetableFrameBorder).BorderThickness = new Thickness(2.5);
+                TimetableFrameBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(220, 38, 38));
+                TimetableFrameBorder.BorderThickness = new Thickness(2.5);
             }
             else
             {
-                ((Border)TimetableFrameBorder).BorderBrush = (Brush)new SolidColorBrush(Color.FromRgb((byte)226, (byte)232, (byte)240));
-                ((Border)TimetableFrameBorder).BorderThickness = new Thickness(1.0);
+                TimetableFrameBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(226, 232, 240));
+                TimetableFrameBorder.BorderThickness = new Thickness(1.0);
             }
         }
 
@@ -152,22 +151,22 @@ namespace Zensalix.Pages
         {
             // Calls made while a rebuild is already queued are merged into that one. The flag
             // stays set until the dispatcher callback runs at Background priority.
-            if (this._busy || this._cells == null || this._cells.Count == 0 || this._unplacedBuildQueued)
+            if (_busy || _cells == null || _cells.Count == 0 || _unplacedBuildQueued)
                 return;
-            this._unplacedBuildQueued = true;
+            _unplacedBuildQueued = true;
             // Each queued rebuild takes a new token, so a result that finishes after a later
             // rebuild was queued no longer matches and is dropped in RebuildUnplacedAsync.
-            int token = ++this._unplacedBuildToken;
+            int token = ++_unplacedBuildToken;
             string currentFet = AppPaths.CurrentFet;
-            string dir = this.ResolveUnplacedResultDirectory();
+            string dir = ResolveUnplacedResultDirectory();
             // The cell list, result directory and entity are captured now, so the background build
             // works on the state at queue time, not at run time.
-            List<Zensalix.Models.TimetableCell> snapshot = this._cells;
-            string entity = this.EntityCombo != null ? this.EntityCombo.SelectedItem as string : (string)null;
-            this.Dispatcher.BeginInvoke((Delegate)new Action(() =>
+            List<TimetableCell> snapshot = _cells;
+            string entity = EntityCombo != null ? EntityCombo.SelectedItem as string : null;
+            Dispatcher.BeginInvoke(new Action(() =>
            {
-               this._unplacedBuildQueued = false;
-               this.RebuildUnplacedAsync(token, currentFet, dir, snapshot, entity);
+               _unplacedBuildQueued = false;
+               RebuildUnplacedAsync(token, currentFet, dir, snapshot, entity);
            }), DispatcherPriority.Background);
         }
 
@@ -179,14 +178,13 @@ namespace Zensalix.Pages
           int token,
           string fet,
           string dir,
-          List<Zensalix.Models.TimetableCell> snapshot,
+          List<TimetableCell> snapshot,
           string entity)
         {
-            TimetablePage timetablePage = this;
             UnplacedReport report;
             try
             {
-                report = await Task.Run<UnplacedReport>((Func<UnplacedReport>)(() => UnplacedLessonService.Build(fet, dir, snapshot, null)));
+                report = await Task.Run(() => UnplacedLessonService.Build(fet, dir, snapshot, null));
             }
             catch
             {
@@ -194,10 +192,10 @@ namespace Zensalix.Pages
             }
             // A stale token or a page that became busy while the build ran means this report is
             // discarded rather than shown.
-            if (token != timetablePage._unplacedBuildToken || timetablePage._busy)
+            if (token != _unplacedBuildToken || _busy)
                 return;
-            timetablePage._unplacedReport = report;
-            timetablePage.RefreshGroupProgressFooter(entity);
+            _unplacedReport = report;
+            RefreshGroupProgressFooter(entity);
         }
 
         private void RefreshGroupProgressFooter(string entity)
@@ -206,71 +204,71 @@ namespace Zensalix.Pages
                 return;
             // The footer applies only to the default timetable kind with a selected entity and
             // loaded cells. In every other case it is hidden and the frame reset.
-            if (this._busy || this.CurrentKind != default(Zensalix.Models.TimetableKind) || string.IsNullOrWhiteSpace(entity) || this._cells.Count == 0)
+            if (_busy || CurrentKind != TimetableKind.Group || string.IsNullOrWhiteSpace(entity) || _cells.Count == 0)
             {
-                ((UIElement)GroupProgressBar).Visibility = Visibility.Collapsed;
+                GroupProgressBar.Visibility = Visibility.Collapsed;
                 if (SaveMissingEditsButton != null)
-                    ((UIElement)SaveMissingEditsButton).Visibility = Visibility.Collapsed;
-                this.ApplyTimetableFrame(false);
+                    SaveMissingEditsButton.Visibility = Visibility.Collapsed;
+                ApplyTimetableFrame(false);
             }
             else
             {
-                GroupCompletionInfo info = UnplacedLessonService.ForGroup(this._unplacedReport, entity, this._cells);
+                GroupCompletionInfo info = UnplacedLessonService.ForGroup(_unplacedReport, entity, _cells);
                 // The bar also stays visible when nothing is missing but manual insertions are
                 // still unsaved, so the user is prompted to save them.
-                if (!GroupHasMissing(info) && this._unsavedInsertedActivityIds.Count == 0)
+                if (!GroupHasMissing(info) && _unsavedInsertedActivityIds.Count == 0)
                 {
-                    ((UIElement)GroupProgressBar).Visibility = Visibility.Collapsed;
+                    GroupProgressBar.Visibility = Visibility.Collapsed;
                     if (SaveMissingEditsButton != null)
-                        ((UIElement)SaveMissingEditsButton).Visibility = Visibility.Collapsed;
-                    this.ApplyTimetableFrame(false);
+                        SaveMissingEditsButton.Visibility = Visibility.Collapsed;
+                    ApplyTimetableFrame(false);
                 }
                 else
                 {
-                    ((UIElement)GroupProgressBar).Visibility = Visibility.Visible;
-                    GroupProgressBar.Background = (Brush)new SolidColorBrush(Color.FromRgb((byte)254, (byte)242, (byte)242));
-                    ((Border)GroupProgressBar).BorderBrush = (Brush)new SolidColorBrush(Color.FromRgb((byte)252, (byte)165, (byte)165));
-                    this.ApplyTimetableFrame(GroupHasMissing(info));
+                    GroupProgressBar.Visibility = Visibility.Visible;
+                    GroupProgressBar.Background = new SolidColorBrush(Color.FromRgb(254, 242, 242));
+                    GroupProgressBar.BorderBrush = new SolidColorBrush(Color.FromRgb(252, 165, 165));
+                    ApplyTimetableFrame(GroupHasMissing(info));
                     if (GroupProgressTitle != null)
                     {
                         // MissingHours wins when positive. Otherwise the hours are counted from
                         // the missing activities. A count of zero means the bar is shown only for
                         // unsaved insertions.
-                        int num = info.MissingHours > 0 ? info.MissingHours : UnplacedLessonService.CountLessonHours(info.Missing);
-                        ((TextBlock)GroupProgressTitle).Text = num > 0 ? "الحصص الناقصة: " + num.ToString() : "حصص أُضيفت يدوياً — احفظ التغييرات";
-                        ((TextBlock)GroupProgressTitle).Foreground = (Brush)new SolidColorBrush(Color.FromRgb((byte)185, (byte)28, (byte)28));
-                        ((UIElement)GroupProgressTitle).Visibility = Visibility.Visible;
+                        int hours = info.MissingHours > 0 ? info.MissingHours : UnplacedLessonService.CountLessonHours(info.Missing);
+                        GroupProgressTitle.Text = hours > 0 ? "الحصص الناقصة: " + hours.ToString() : "حصص أُضيفت يدوياً — احفظ التغييرات";
+                        GroupProgressTitle.Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28));
+                        GroupProgressTitle.Visibility = Visibility.Visible;
                     }
-                    ((UIElement)GroupMissingHint).Visibility = GroupHasMissing(info) || this._unsavedInsertedActivityIds.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+                    GroupMissingHint.Visibility = GroupHasMissing(info) || _unsavedInsertedActivityIds.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
                     if (SaveMissingEditsButton != null)
-                        ((UIElement)SaveMissingEditsButton).Visibility = this._editsDirty ? Visibility.Visible : Visibility.Collapsed;
+                        SaveMissingEditsButton.Visibility = _editsDirty ? Visibility.Visible : Visibility.Collapsed;
                     GroupMissingPanel.Children.Clear();
-                    List<UnplacedLessonRow> source = UnplacedLessonService.CountLessonHours(info.Missing) <= 0 ? (List<UnplacedLessonRow>)null : this._unplacedReport?.Rows;
+                    List<UnplacedLessonRow> source = UnplacedLessonService.CountLessonHours(info.Missing) <= 0 ? null : _unplacedReport?.Rows;
                     // Rows match when either the row's group or its parent group equals the
                     // entity, ignoring case. This lets subgroup rows appear under their parent.
-                    List<UnplacedLessonRow> list = source != null ? source.Where<UnplacedLessonRow>((Func<UnplacedLessonRow, bool>)(r => string.Equals(TimetableService.ParentGroupName(r.Group), entity, StringComparison.OrdinalIgnoreCase) || string.Equals(r.Group, entity, StringComparison.OrdinalIgnoreCase))).ToList<UnplacedLessonRow>() : new List<UnplacedLessonRow>();
+                    List<UnplacedLessonRow> list = source != null ? source.Where(r => string.Equals(TimetableService.ParentGroupName(r.Group), entity, StringComparison.OrdinalIgnoreCase) || string.Equals(r.Group, entity, StringComparison.OrdinalIgnoreCase)).ToList() : new List<UnplacedLessonRow>();
                     // With no matching report rows, chips are built from the group's missing
                     // activities instead.
                     if (list.Count == 0)
                     {
-                        foreach (UnplacedActivity act in ((IEnumerable<UnplacedActivity>)info.Missing).Take<UnplacedActivity>(12))
-                            GroupMissingPanel.Children.Add((UIElement)TimetablePage.MakeMissingChip(act.Subject + " · " + act.DisplayGroup + (act.IsSubgroupOnly ? " (فرعي)" : "") + " · " + act.Teacher, act.Label));
+                        foreach (UnplacedActivity act in info.Missing.Take(12))
+                            GroupMissingPanel.Children.Add(MakeMissingChip(act.Subject + " · " + act.DisplayGroup + (act.IsSubgroupOnly ? " (فرعي)" : "") + " · " + act.Teacher, act.Label));
                     }
                     else
                     {
-                        foreach (UnplacedLessonRow row in list.Take<UnplacedLessonRow>(12))
-                            GroupMissingPanel.Children.Add((UIElement)TimetablePage.MakeMissingChip(row.Summary, row.Summary));
+                        foreach (UnplacedLessonRow row in list.Take(12))
+                            GroupMissingPanel.Children.Add(MakeMissingChip(row.Summary, row.Summary));
                     }
                     // At most 12 chips are shown. For example, 15 matching rows give 12 chips plus
                     // "+3". The activity list is counted only when no rows matched.
-                    int num1 = list.Count > 12 ? list.Count - 12 : (info.Missing.Count > 12 && list.Count == 0 ? info.Missing.Count - 12 : 0);
-                    if (num1 <= 0)
+                    int more = list.Count > 12 ? list.Count - 12 : (info.Missing.Count > 12 && list.Count == 0 ? info.Missing.Count - 12 : 0);
+                    if (more <= 0)
                         return;
-                    GroupMissingPanel.Children.Add((UIElement)new TextBlock()
+                    GroupMissingPanel.Children.Add(new TextBlock()
                     {
-                        Text = "+" + num1.ToString() + " أخرى",
+                        Text = "+" + more.ToString() + " أخرى",
                         FontSize = 11.0,
-                        Foreground = (Brush)new SolidColorBrush(Color.FromRgb((byte)100, (byte)116, (byte)139)),
+                        Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139)),
                         VerticalAlignment = VerticalAlignment.Center,
                         Margin = new Thickness(4.0, 2.0, 0.0, 2.0)
                     });
@@ -282,34 +280,34 @@ namespace Zensalix.Pages
         {
             return new Border()
             {
-                Background = (Brush)new SolidColorBrush(Color.FromRgb((byte)254, (byte)243, (byte)199)),
+                Background = new SolidColorBrush(Color.FromRgb(254, 243, 199)),
                 CornerRadius = new CornerRadius(8.0),
                 Padding = new Thickness(8.0, 3.0, 8.0, 3.0),
                 Margin = new Thickness(0.0, 2.0, 6.0, 2.0),
-                ToolTip = (object)tip,
-                Child = (UIElement)new TextBlock()
+                ToolTip = tip,
+                Child = new TextBlock()
                 {
                     Text = text,
                     FontSize = 11.0,
-                    Foreground = (Brush)new SolidColorBrush(Color.FromRgb((byte)146, (byte)64, (byte)14))
+                    Foreground = new SolidColorBrush(Color.FromRgb(146, 64, 14))
                 }
             };
         }
 
-        private void TryInsertMissing(TimetablePage.LessonCellInfo info)
+        private void TryInsertMissing(LessonCellInfo info)
         {
-            if (info == null || this._busy || !this.CanEditLessons)
+            if (info == null || _busy || !CanEditLessons)
                 return;
             List<UnplacedActivity> placeable = info.Placeable;
             if (placeable == null || placeable.Count == 0)
-                placeable = UnplacedLessonService.PlaceableAt(this._cells, this._unplacedReport?.Activities, EntityCombo.SelectedItem as string, info.DayName, info.HourName);
+                placeable = UnplacedLessonService.PlaceableAt(_cells, _unplacedReport?.Activities, EntityCombo.SelectedItem as string, info.DayName, info.HourName);
             if (placeable == null || placeable.Count == 0)
             {
                 ZensalixDialog.Info("لا توجد حصة ناقصة يمكن وضعها هنا (الأستاذ أو القاعة غير متاحين).", "حصة");
             }
             else
             {
-                List<UnplacedActivity> activities = TimetablePage.DeduplicatePlaceableChoices(placeable);
+                List<UnplacedActivity> activities = DeduplicatePlaceableChoices(placeable);
                 UnplacedActivity selected;
                 if (activities.Count == 1)
                 {
@@ -322,141 +320,139 @@ namespace Zensalix.Pages
                     UnplacedPickDialog dlg = new UnplacedPickDialog(activities, info.DayName, info.HourName);
                     if (Application.Current?.MainWindow != null)
                         dlg.Owner = Application.Current.MainWindow;
-                    bool? nullable = dlg.ShowDialog();
-                    if (!nullable.GetValueOrDefault() || dlg.Selected == null)
+                    if (!dlg.ShowDialog().GetValueOrDefault() || dlg.Selected == null)
                         return;
                     selected = dlg.Selected;
                 }
                 // A chosen lesson may expand to several paired lessons inserted into the same slot
                 // together.
-                List<UnplacedActivity> unplacedActivityList = UnplacedLessonService.ExpandPairedForInsert(selected, this._unplacedReport?.Activities);
-                foreach (UnplacedActivity item in unplacedActivityList)
+                List<UnplacedActivity> toInsert = UnplacedLessonService.ExpandPairedForInsert(selected, _unplacedReport?.Activities);
+                foreach (UnplacedActivity item in toInsert)
                 {
                     string conflictMessage;
-                    if (!UnplacedLessonService.CanPlace(this._cells, item, info.DayName, info.HourName, out conflictMessage))
+                    if (!UnplacedLessonService.CanPlace(_cells, item, info.DayName, info.HourName, out conflictMessage))
                     {
                         // If any lesson of a paired set cannot go into this slot, only the chosen
                         // lesson is inserted rather than the whole set.
-                        unplacedActivityList = new List<UnplacedActivity>()
+                        toInsert = new List<UnplacedActivity>()
                         {
                             selected
                         };
                         break;
                     }
                 }
-                string str = UnplacedLessonService.InsertMany(this._cells, unplacedActivityList, info.DayName, info.HourName);
-                if (!string.IsNullOrEmpty(str))
+                string error = UnplacedLessonService.InsertMany(_cells, toInsert, info.DayName, info.HourName);
+                if (!string.IsNullOrEmpty(error))
                 {
-                    ZensalixDialog.Warning(str, "حصة");
+                    ZensalixDialog.Warning(error, "حصة");
                 }
                 else
                 {
                     // Ids are recorded only after a successful insert, so a failed insert leaves
                     // nothing marked unsaved.
-                    foreach (UnplacedActivity unplacedActivity in unplacedActivityList)
-                        this._unsavedInsertedActivityIds.Add(unplacedActivity.Id);
-                    this.MarkEditsDirty();
-                    this.RefreshEntities();
-                    this.SetStatus("أُضيفت حصة «" + selected.Subject + "» — اضغط «حفظ التغييرات» لتثبيتها.", false);
+                    foreach (UnplacedActivity inserted in toInsert)
+                        _unsavedInsertedActivityIds.Add(inserted.Id);
+                    MarkEditsDirty();
+                    RefreshEntities();
+                    SetStatus("أُضيفت حصة «" + selected.Subject + "» — اضغط «حفظ التغييرات» لتثبيتها.", false);
                 }
             }
         }
 
         private static List<UnplacedActivity> DeduplicatePlaceableChoices(IList<UnplacedActivity> list)
         {
-            List<UnplacedActivity> unplacedActivityList = new List<UnplacedActivity>();
+            List<UnplacedActivity> choices = new List<UnplacedActivity>();
             HashSet<int> used = new HashSet<int>();
-            foreach (UnplacedActivity unplacedActivity1 in (IEnumerable<UnplacedActivity>)list)
+            foreach (UnplacedActivity act in list)
             {
-                UnplacedActivity act = unplacedActivity1;
                 if (act != null && !used.Contains(act.Id))
                 {
                     used.Add(act.Id);
-                    unplacedActivityList.Add(act);
+                    choices.Add(act);
                     if (!act.IsSubgroupOnly)
                     {
                         // A whole-group choice hides one later sibling with the same parent group,
                         // subject and duration, where a duration of zero or less counts as 1. This
                         // lists one choice per pair. Subgroup-only choices never hide others, but
                         // an earlier whole-group entry can hide them.
-                        UnplacedActivity unplacedActivity2 = ((IEnumerable<UnplacedActivity>)list).FirstOrDefault<UnplacedActivity>((Func<UnplacedActivity, bool>)(o => o != null && o.Id != act.Id && !used.Contains(o.Id) && string.Equals(o.ParentGroup, act.ParentGroup, StringComparison.OrdinalIgnoreCase) && string.Equals(o.Subject, act.Subject, StringComparison.OrdinalIgnoreCase) && Math.Max(1, o.Duration) == Math.Max(1, act.Duration)));
-                        if (unplacedActivity2 != null)
-                            used.Add(unplacedActivity2.Id);
+                        UnplacedActivity sibling = list.FirstOrDefault(o => o != null && o.Id != act.Id && !used.Contains(o.Id) && string.Equals(o.ParentGroup, act.ParentGroup, StringComparison.OrdinalIgnoreCase) && string.Equals(o.Subject, act.Subject, StringComparison.OrdinalIgnoreCase) && Math.Max(1, o.Duration) == Math.Max(1, act.Duration));
+                        if (sibling != null)
+                            used.Add(sibling.Id);
                     }
                 }
             }
-            return unplacedActivityList;
+            return choices;
         }
 
-        private void TryRemoveUnsaved(TimetablePage.LessonCellInfo info)
+        private void TryRemoveUnsaved(LessonCellInfo info)
         {
             // Only lessons inserted by hand in this session can be removed here, and only after
             // the user confirms.
             if (info == null || info.UnsavedActivityIds == null || info.UnsavedActivityIds.Count == 0 || !ZensalixDialog.Confirm("حذف الحصة المضافة يدوياً من هذا الموضع؟", "حذف"))
                 return;
-            UnplacedLessonService.RemoveByActivityIds(this._cells, info.UnsavedActivityIds);
+            UnplacedLessonService.RemoveByActivityIds(_cells, info.UnsavedActivityIds);
             foreach (int unsavedActivityId in info.UnsavedActivityIds)
-                this._unsavedInsertedActivityIds.Remove(unsavedActivityId);
-            this.MarkEditsDirty();
-            this.RefreshEntities();
-            this.SetStatus("حُذفت الحصة المضافة — احفظ أو أعد الإضافة.", false);
+                _unsavedInsertedActivityIds.Remove(unsavedActivityId);
+            MarkEditsDirty();
+            RefreshEntities();
+            SetStatus("حُذفت الحصة المضافة — احفظ أو أعد الإضافة.", false);
         }
 
         private void SaveMissingEditsButton_Click(object sender, RoutedEventArgs e)
         {
             // Runs the same path as the main confirm button, including its confirmation prompt.
-            this.ConfirmEditsButton_Click(sender, e);
+            ConfirmEditsButton_Click(sender, e);
         }
 
         private void ResetManualEditState()
         {
             // The baseline is left as it is. Only the pending-edit tracking is cleared.
-            this._unsavedInsertedActivityIds.Clear();
-            this._editsDirty = false;
-            this.UpdateEditButtons();
+            _unsavedInsertedActivityIds.Clear();
+            _editsDirty = false;
+            UpdateEditButtons();
         }
 
         private void CaptureBaselineFromCurrent()
         {
-            this._baselineCells = TimetableEditService.CloneAll(this._cells);
-            this._editsDirty = false;
-            this.UpdateEditButtons();
+            _baselineCells = TimetableEditService.CloneAll(_cells);
+            _editsDirty = false;
+            UpdateEditButtons();
         }
 
         private void MarkEditsDirty()
         {
-            this._editsDirty = true;
-            this.UpdateEditButtons();
+            _editsDirty = true;
+            UpdateEditButtons();
         }
 
         private void UpdateEditButtons()
         {
             if (ConfirmEditsButton != null)
-                ((UIElement)ConfirmEditsButton).IsEnabled = !this._busy && this._editsDirty;
+                ConfirmEditsButton.IsEnabled = !_busy && _editsDirty;
             if (RevertEditsButton != null)
-                ((UIElement)RevertEditsButton).IsEnabled = !this._busy && (this._editsDirty || this._baselineCells.Count > 0);
+                RevertEditsButton.IsEnabled = !_busy && (_editsDirty || _baselineCells.Count > 0);
             if (SaveMissingEditsButton == null)
                 return;
-            ((UIElement)SaveMissingEditsButton).Visibility = (!this._busy && this._editsDirty && this.CurrentKind == default(Zensalix.Models.TimetableKind) ? Visibility.Visible : Visibility.Collapsed);
+            SaveMissingEditsButton.Visibility = (!_busy && _editsDirty && CurrentKind == TimetableKind.Group ? Visibility.Visible : Visibility.Collapsed);
         }
 
         private void LessonCell_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (!this.CanEditLessons || this._busy)
+            if (!CanEditLessons || _busy)
                 return;
             // Cells without a seed lesson, such as empty slots, do not open the editor.
-            if (!(sender is Border border) || !(border.Tag is TimetablePage.LessonCellInfo tag) || tag.Seed == null)
+            if (!(sender is Border border) || !(border.Tag is LessonCellInfo tag) || tag.Seed == null)
                 return;
             // Any pending swap is cancelled so that it does not continue after the editor closes.
-            this.ClearSwapMode();
-            this.OpenLessonEditor(tag.Seed);
+            ClearSwapMode();
+            OpenLessonEditor(tag.Seed);
             // Marked handled so the right-click does not reach parent elements.
             e.Handled = true;
         }
 
-        private void OpenLessonEditor(Zensalix.Models.TimetableCell seed)
+        private void OpenLessonEditor(TimetableCell seed)
         {
-            if (!this.CanEditLessons || seed == null || this._cells.Count == 0)
+            if (!CanEditLessons || seed == null || _cells.Count == 0)
                 return;
 
             var schedule = ScheduleService.Load();
@@ -475,9 +471,9 @@ namespace Zensalix.Pages
 
             // The editor opens on the first related cell when there is one, so linked cells are
             // edited as a unit.
-            Zensalix.Models.TimetableCell target = TimetableEditService.FindRelated(this._cells, seed).FirstOrDefault<Zensalix.Models.TimetableCell>() ?? seed;
+            TimetableCell target = TimetableEditService.FindRelated(_cells, seed).FirstOrDefault() ?? seed;
 
-            LessonEditDialog dlg = new LessonEditDialog(this._cells, target, days, hours);
+            LessonEditDialog dlg = new LessonEditDialog(_cells, target, days, hours);
             if (Application.Current?.MainWindow != null)
                 dlg.Owner = Application.Current.MainWindow;
             // Cancelling leaves the dirty flag and the display unchanged.
@@ -498,7 +494,7 @@ namespace Zensalix.Pages
 
         private void PersistManualEdits(bool askConfirm)
         {
-            if (!this._editsDirty || this._cells.Count == 0)
+            if (!_editsDirty || _cells.Count == 0)
             {
                 ZensalixDialog.Info("لا توجد تعديلات غير محفوظة.", "حصة");
             }
@@ -510,32 +506,32 @@ namespace Zensalix.Pages
                 {
                     // A null result from Save keeps the current list, so the page never loses its
                     // cells.
-                    this._cells = TimetableService.Save(this._cells) ?? this._cells;
+                    _cells = TimetableService.Save(_cells) ?? _cells;
                     try
                     {
                         // A failure here is ignored. The database save above still counts and the
                         // success message is still shown.
-                        TimetableGenerationStore.UpdateActiveCells(this._cells);
+                        TimetableGenerationStore.UpdateActiveCells(_cells);
                     }
                     catch { }
                     // The generation open in the selector is updated first, falling back to the
                     // active one. It gets its own copy so later edits do not leak into it.
-                    TimetableGenerationInfo generation = ((IEnumerable<TimetableGenerationInfo>)this._generations).FirstOrDefault<TimetableGenerationInfo>((Func<TimetableGenerationInfo, bool>)(g => g.Index == this._selectedGenerationIndex)) ?? this._generations.FirstOrDefault<TimetableGenerationInfo>((Func<TimetableGenerationInfo, bool>)(g => g.IsActive));
+                    TimetableGenerationInfo generation = _generations.FirstOrDefault(g => g.Index == _selectedGenerationIndex) ?? _generations.FirstOrDefault(g => g.IsActive);
                     if (generation != null)
                     {
-                        generation.Cells = TimetableEditService.CloneAll(this._cells);
+                        generation.Cells = TimetableEditService.CloneAll(_cells);
                         // Saving marks this generation active. Revert below does not change the
                         // active flag.
                         generation.IsActive = true;
                     }
-                    this._editsDirty = false;
-                    this._unsavedInsertedActivityIds.Clear();
+                    _editsDirty = false;
+                    _unsavedInsertedActivityIds.Clear();
                     // The baseline becomes the saved state, so a later revert returns to the last
                     // confirmed edits, not to the freshly generated timetable.
-                    this.CaptureBaselineFromCurrent();
-                    this.UpdateEditButtons();
-                    this.RefreshEntities();
-                    this.SetStatus("تم تأكيد وحفظ التعديلات.", false);
+                    CaptureBaselineFromCurrent();
+                    UpdateEditButtons();
+                    RefreshEntities();
+                    SetStatus("تم تأكيد وحفظ التعديلات.", false);
                     ZensalixDialog.Info("تم حفظ التعديلات.", "حصة");
                 }
                 catch (Exception ex)
@@ -547,7 +543,7 @@ namespace Zensalix.Pages
 
         private void RevertEditsButton_Click(object sender, RoutedEventArgs e)
         {
-            if (this._baselineCells.Count == 0)
+            if (_baselineCells.Count == 0)
             {
                 ZensalixDialog.Warning("لا توجد حالة توليد أصلية للإرجاع إليها.", "حصة");
             }
@@ -559,21 +555,21 @@ namespace Zensalix.Pages
                 {
                     // Clone so that edits to the live cells never change the baseline itself,
                     // which keeps revert repeatable.
-                    this._cells = TimetableEditService.CloneAll(this._baselineCells);
-                    this._cells = TimetableService.Save(this._cells) ?? this._cells;
+                    _cells = TimetableEditService.CloneAll(_baselineCells);
+                    _cells = TimetableService.Save(_cells) ?? _cells;
                     try
                     {
-                        TimetableGenerationStore.UpdateActiveCells(this._cells);
+                        TimetableGenerationStore.UpdateActiveCells(_cells);
                     }
                     catch { }
-                    TimetableGenerationInfo generation = ((IEnumerable<TimetableGenerationInfo>)this._generations).FirstOrDefault<TimetableGenerationInfo>((Func<TimetableGenerationInfo, bool>)(g => g.Index == this._selectedGenerationIndex)) ?? this._generations.FirstOrDefault<TimetableGenerationInfo>((Func<TimetableGenerationInfo, bool>)(g => g.IsActive));
+                    TimetableGenerationInfo generation = _generations.FirstOrDefault(g => g.Index == _selectedGenerationIndex) ?? _generations.FirstOrDefault(g => g.IsActive);
                     if (generation != null)
-                        generation.Cells = TimetableEditService.CloneAll(this._cells);
-                    this._editsDirty = false;
-                    this._unsavedInsertedActivityIds.Clear();
-                    this.UpdateEditButtons();
-                    this.RefreshEntities();
-                    this.SetStatus("تم الإرجاع إلى حالة ما بعد التوليد.", false);
+                        generation.Cells = TimetableEditService.CloneAll(_cells);
+                    _editsDirty = false;
+                    _unsavedInsertedActivityIds.Clear();
+                    UpdateEditButtons();
+                    RefreshEntities();
+                    SetStatus("تم الإرجاع إلى حالة ما بعد التوليد.", false);
                     ZensalixDialog.Info("تم الإرجاع إلى حالة التوليد الأصلية.", "حصة");
                 }
                 catch (Exception ex)
@@ -592,7 +588,7 @@ namespace Zensalix.Pages
 
         private void AddFixedGridRow(double height)
         {
-            this.TimetableGrid.RowDefinitions.Add(new RowDefinition()
+            TimetableGrid.RowDefinitions.Add(new RowDefinition()
             {
                 Height = new GridLength(height)
             });
@@ -600,7 +596,7 @@ namespace Zensalix.Pages
 
         private void AddStarGridRow()
         {
-            this.TimetableGrid.RowDefinitions.Add(new RowDefinition()
+            TimetableGrid.RowDefinitions.Add(new RowDefinition()
             {
                 Height = new GridLength(1.0, GridUnitType.Star),
                 MinHeight = 28.0
@@ -611,14 +607,14 @@ namespace Zensalix.Pages
         {
             Border border = new Border()
             {
-                Background = (Brush)new LinearGradientBrush(Color.FromRgb((byte)15, (byte)23, (byte)42), Color.FromRgb((byte)30, (byte)58, (byte)138), new Point(0.0, 0.0), new Point(1.0, 1.0)),
+                Background = new LinearGradientBrush(Color.FromRgb(15, 23, 42), Color.FromRgb(30, 58, 138), new Point(0.0, 0.0), new Point(1.0, 1.0)),
                 CornerRadius = new CornerRadius(8.0),
                 Margin = new Thickness(1.5),
                 Padding = new Thickness(3.0, 1.0, 3.0, 1.0),
-                Child = (UIElement)new TextBlock()
+                Child = new TextBlock()
                 {
                     Text = text,
-                    Foreground = (Brush)Brushes.White,
+                    Foreground = Brushes.White,
                     FontWeight = FontWeights.Bold,
                     FontSize = 11.0,
                     TextAlignment = TextAlignment.Center,
