@@ -41,8 +41,8 @@ namespace Zensalix.Models
         /// Array indexes match the keys of PreferredHoursBySubject, and the setters keep the two in
         /// step.
         /// </summary>
-        public bool[] PreferredSubjects { get; set; } = new bool[14];   // 14 subjects (0-13)
-        public bool[] RejectedSubjects { get; set; } = new bool[14];    // 14 subjects (0-13)
+        public bool[] PreferredSubjects { get; set; } = new bool[SchoolConstants.SubjectCount];   // 14 subjects (0-13)
+        public bool[] RejectedSubjects { get; set; } = new bool[SchoolConstants.SubjectCount];    // 14 subjects (0-13)
 
         public Dictionary<int, List<string>> PreferredHoursBySubject { get; set; } = new Dictionary<int, List<string>>();
         public Dictionary<int, List<string>> RejectedHoursBySubject { get; set; } = new Dictionary<int, List<string>>();
@@ -79,8 +79,8 @@ namespace Zensalix.Models
             PreferredHoursBySubject[subjectIndex] = list;
             // An array of any other length is replaced by a fresh one, which clears every other
             // subject's preferred flag.
-            if (PreferredSubjects == null || PreferredSubjects.Length != 14)
-                PreferredSubjects = new bool[14];
+            if (PreferredSubjects == null || PreferredSubjects.Length != SchoolConstants.SubjectCount)
+                PreferredSubjects = new bool[SchoolConstants.SubjectCount];
             // subjectIndex must be 0 to 13 here. The dictionary entry is already stored before
             // this write.
             PreferredSubjects[subjectIndex] = true;
@@ -115,8 +115,8 @@ namespace Zensalix.Models
             RejectedHoursBySubject[subjectIndex] = list;
             // As for preferred subjects, a wrong-length array is replaced, which loses all other
             // rejected flags.
-            if (RejectedSubjects == null || RejectedSubjects.Length != 14)
-                RejectedSubjects = new bool[14];
+            if (RejectedSubjects == null || RejectedSubjects.Length != SchoolConstants.SubjectCount)
+                RejectedSubjects = new bool[SchoolConstants.SubjectCount];
             // subjectIndex must be 0 to 13 here. The dictionary entry has already been written.
             RejectedSubjects[subjectIndex] = true;
         }

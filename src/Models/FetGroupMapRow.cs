@@ -191,7 +191,7 @@ namespace Zensalix.Models
 
                 // The literal 4 is SchoolConstants.LevelCount. Here the group number is checked
                 // only from below. IsMapped also enforces MaxGroupNum.
-                if (LevelIndex < 0 || LevelIndex >= 4 || GroupNum < 1)
+                if (LevelIndex < 0 || LevelIndex >= SchoolConstants.LevelCount || GroupNum < 1)
                 {
                     return "اختر المستوى ورقم الفوج.";
                 }
@@ -225,7 +225,7 @@ namespace Zensalix.Models
             get
             {
                 // Requires Include, a level from 0 to 3 and a group number from 1 to MaxGroupNum.
-                return Include && LevelIndex >= 0 && LevelIndex < 4 && GroupNum >= 1 && GroupNum <= MaxGroupNum;
+                return Include && LevelIndex >= 0 && LevelIndex < SchoolConstants.LevelCount && GroupNum >= 1 && GroupNum <= MaxGroupNum;
             }
         }
 

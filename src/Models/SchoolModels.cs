@@ -27,7 +27,7 @@ namespace Zensalix.Models
         /// <summary>
         /// Indexed by subject index, sized to SchoolConstants.SubjectCount.
         /// </summary>
-        public bool[] Subjects { get; set; } = new bool[14];
+        public bool[] Subjects { get; set; } = new bool[SchoolConstants.SubjectCount];
 
         public bool HasAnySubject()
         {
@@ -48,7 +48,7 @@ namespace Zensalix.Models
         public string SubjectsText()
         {
             var names = new List<string>();
-            for (var i = 0; i < 14; i++)
+            for (var i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (Subjects[i])
                 {

@@ -125,14 +125,14 @@ namespace Zensalix.Pages
                     LevelFilterCombo.Items.Add("كل المستويات");
                     // Index 0 is the "all levels" entry, so level i sits at combo index i + 1.
                     // Every SelectedIndex - 1 mapping in this page depends on that.
-                    for (var i = 0; i < 4; i++) LevelFilterCombo.Items.Add(SchoolConstants.LevelNames[i]);
+                    for (var i = 0; i < SchoolConstants.LevelCount; i++) LevelFilterCombo.Items.Add(SchoolConstants.LevelNames[i]);
                     LevelFilterCombo.SelectedIndex = 0;
                 }
 
                 if (GridLevelFilterCombo.Items.Count == 0)
                 {
                     GridLevelFilterCombo.Items.Add("كل المستويات");
-                    for (var i = 0; i < 4; i++) GridLevelFilterCombo.Items.Add(SchoolConstants.LevelNames[i]);
+                    for (var i = 0; i < SchoolConstants.LevelCount; i++) GridLevelFilterCombo.Items.Add(SchoolConstants.LevelNames[i]);
                     GridLevelFilterCombo.SelectedIndex = 0;
                 }
             }
@@ -165,7 +165,7 @@ namespace Zensalix.Pages
             {
                 if (!teachersById.TryGetValue(a.TeacherId, out var teacher)) return true;
                 // Valid ranges are level 0–3, subject 0–13 and a positive group number.
-                if (a.LevelIndex is < 0 or >= 4 || a.SubjectIndex is < 0 or >= 14 || a.GroupNum <= 0)
+                if (a.LevelIndex is < 0 or >= SchoolConstants.LevelCount || a.SubjectIndex is < 0 or >= SchoolConstants.SubjectCount || a.GroupNum <= 0)
                     return true;
                 if (!_groups.Any(g => g.LevelIndex == a.LevelIndex && g.GroupNum == a.GroupNum))
                     return true;
@@ -304,14 +304,14 @@ namespace Zensalix.Pages
             // Available hours count both free slots and slots this teacher already holds, limited
             // to the level filter.
             var availableHours = 0;
-            for (var level = 0; level < 4; level++)
+            for (var level = 0; level < SchoolConstants.LevelCount; level++)
             {
                 if (selectedLevel >= 0 && level != selectedLevel) continue;
 
                 var slots = new List<SlotView>();
                 foreach (var group in _groups.Where(g => g.LevelIndex == level))
                 {
-                    for (var subject = 0; subject < 14; subject++)
+                    for (var subject = 0; subject < SchoolConstants.SubjectCount; subject++)
                     {
                         if (!SchoolConstants.TeacherCanTeach(teacher, subject)) continue;
                         if (!IsSubjectActive(group.LevelIndex, subject)) continue;
@@ -472,7 +472,7 @@ namespace Zensalix.Pages
             foreach (var group in _groups)
             {
                 if (selectedLevel >= 0 && group.LevelIndex != selectedLevel) continue;
-                for (var subject = 0; subject < 14; subject++)
+                for (var subject = 0; subject < SchoolConstants.SubjectCount; subject++)
                 {
                     if (!SchoolConstants.TeacherCanTeach(teacher, subject)) continue;
                     if (!IsSubjectActive(group.LevelIndex, subject)) continue;
@@ -522,7 +522,7 @@ namespace Zensalix.Pages
             var gridGroups = GridFilteredGroups();
             // A subject gets a row only if it is active for at least one visible group. Inactive
             // cells inside a shown row get a dash placeholder instead of a combo.
-            var visibleSubjects = Enumerable.Range(0, 14)
+            var visibleSubjects = Enumerable.Range(0, SchoolConstants.SubjectCount)
                 .Where(s => gridGroups.Any(g => IsSubjectActive(g.LevelIndex, s)))
                 .ToList();
 
@@ -687,8 +687,8 @@ namespace Zensalix.Pages
         {
             // A null curriculum, an out-of-range index or a null entry all count as inactive.
             return _curriculum is not null
-                   && level is >= 0 and < 4
-                   && subject is >= 0 and < 14
+                   && level is >= 0 and < SchoolConstants.LevelCount
+                   && subject is >= 0 and < SchoolConstants.SubjectCount
                    && _curriculum[level, subject] is { IsActive: true };
         }
 
@@ -733,7 +733,7 @@ namespace Zensalix.Pages
         private List<int> SubjectModeSubjects()
         {
             var list = new List<int>();
-            for (var s = 0; s < 14; s++)
+            for (var s = 0; s < SchoolConstants.SubjectCount; s++)
             {
                 // Subjects rejected by SubjectShowsInTeacherCounts get no chip.
                 if (!SchoolConstants.SubjectShowsInTeacherCounts(s)) continue;
@@ -1391,7 +1391,7 @@ namespace Zensalix.Pages
         {
             var required = 0;
             foreach (var g in _groups)
-                for (var s = 0; s < 14; s++)
+                for (var s = 0; s < SchoolConstants.SubjectCount; s++)
                     if (IsSubjectActive(g.LevelIndex, s))
                         required += SubjectWeeklyHours(g.LevelIndex, s);
 
@@ -1424,7 +1424,7 @@ namespace Zensalix.Pages
         {
             // Out-of-range indices, a missing curriculum or a null entry give 0 hours, so they add
             // nothing to totals.
-            if (_curriculum == null || level < 0 || level >= 4 || subject < 0 || subject >= 14)
+            if (_curriculum == null || level < 0 || level >= SchoolConstants.LevelCount || subject < 0 || subject >= SchoolConstants.SubjectCount)
                 return 0;
             var e = _curriculum[level, subject];
             return e?.ScheduleUnits ?? 0;

@@ -28,7 +28,7 @@ namespace Zensalix.Pages
         private CurMode _mode = CurMode.Curriculum;
         private readonly ObservableCollection<CurriculumRow> _rowsLeft = new ObservableCollection<CurriculumRow>();
         private readonly ObservableCollection<CurriculumRow> _rowsRight = new ObservableCollection<CurriculumRow>();
-        private readonly Button[] _levelButtons = new Button[4];
+        private readonly Button[] _levelButtons = new Button[SchoolConstants.LevelCount];
 
         public override string PageTitle => "المقرر والتفويج";
         public override string PageSubtitle => "مقرر المستويات وتفويج الإعلام الآلي والتربية التشكيلية";
@@ -58,7 +58,7 @@ namespace Zensalix.Pages
             _table = CurriculumService.Load();
             // Keeps the index inside the four levels before it is used to index the table and the
             // level names.
-            if (_levelIndex < 0 || _levelIndex >= 4)
+            if (_levelIndex < 0 || _levelIndex >= SchoolConstants.LevelCount)
                 _levelIndex = 0;
             LoadLevel(_levelIndex);
             HighlightLevelChips();
@@ -130,7 +130,7 @@ namespace Zensalix.Pages
             // The button's Tag holds the level index as text, "0" to "3".
             if (btn == null || !(btn.Tag is string tag) || !int.TryParse(tag, out int lvl))
                 return;
-            if (_table == null || lvl < 0 || lvl >= 4)
+            if (_table == null || lvl < 0 || lvl >= SchoolConstants.LevelCount)
                 return;
             // Clicking the chip of the current level does nothing, so the rows are not rebuilt.
             if (lvl == _levelIndex)
@@ -169,7 +169,7 @@ namespace Zensalix.Pages
 	            // Subjects 0 to 6 go to the left grid and 7 to 13 to the right. The table holds 14
 	            // subjects for each of the 4 levels.
 	            int split = 7;
-	            for (int s = 0; s < 14; s++)
+	            for (int s = 0; s < SchoolConstants.SubjectCount; s++)
 	            {
 	                var entry = _table[level, s];
 	                var row = new CurriculumRow

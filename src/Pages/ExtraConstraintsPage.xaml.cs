@@ -29,9 +29,9 @@ namespace Zensalix.Pages
         /// Indexed directly by subject id 0..13. A slot stays null for subjects that
         /// SubjectShowsInTeacherCounts excludes, and every reader skips null slots.
         /// </summary>
-        private readonly Border[] _subjectBadges = new Border[14];
+        private readonly Border[] _subjectBadges = new Border[SchoolConstants.SubjectCount];
 
-        private readonly Border[] _rejectedSubjectBadges = new Border[14];
+        private readonly Border[] _rejectedSubjectBadges = new Border[SchoolConstants.SubjectCount];
 
         /// <summary>
         /// There are 14 entries, one per subject index. The subject % Length lookup keeps any id
@@ -253,7 +253,7 @@ namespace Zensalix.Pages
         private void BuildSubjectBadges()
         {
             SubjectsBadgesPanel.Children.Clear();
-            for (var i = 0; i < 14; i++)
+            for (var i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (!SchoolConstants.SubjectShowsInTeacherCounts(i)) continue;
                 var subject = i;
@@ -287,7 +287,7 @@ namespace Zensalix.Pages
         private void BuildRejectedSubjectBadges()
         {
             RejectedSubjectsBadgesPanel.Children.Clear();
-            for (var i = 0; i < 14; i++)
+            for (var i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (!SchoolConstants.SubjectShowsInTeacherCounts(i)) continue;
                 var subject = i;
@@ -577,7 +577,7 @@ namespace Zensalix.Pages
 
         private void RefreshSubjectBadgeStyles()
         {
-            for (var i = 0; i < 14; i++)
+            for (var i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (_subjectBadges[i] == null) continue;
                 ApplyBadgeStyle(_subjectBadges[i], i, i == _selectedSubject);
@@ -586,7 +586,7 @@ namespace Zensalix.Pages
 
         private void RefreshRejectedSubjectBadgeStyles()
         {
-            for (var i = 0; i < 14; i++)
+            for (var i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (_rejectedSubjectBadges[i] == null) continue;
                 ApplyRejectedBadgeStyle(_rejectedSubjectBadges[i], i, i == _selectedRejectedSubject);

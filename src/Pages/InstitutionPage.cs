@@ -35,7 +35,7 @@ namespace Zensalix.Pages
         /// Filled once by BuildGroupCards in level order. LoadGroups, UpdateTotal and
         /// SaveGroupsButton_Click depend on that order.
         /// </summary>
-        private readonly Wpf.Ui.Controls.NumberBox[] _spinners = new Wpf.Ui.Controls.NumberBox[4];
+        private readonly Wpf.Ui.Controls.NumberBox[] _spinners = new Wpf.Ui.Controls.NumberBox[SchoolConstants.LevelCount];
         private InstMode _mode = InstMode.Institution;
 
         public override string PageTitle => "المؤسسة والأفواج";
@@ -130,7 +130,7 @@ namespace Zensalix.Pages
         {
             GroupsCardsHost.Children.Clear();
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SchoolConstants.LevelCount; i++)
             {
                 var color = LevelColors[i];
                 // Each card gets 6 on its inner sides, giving a 12 gap between cards and none at
@@ -213,7 +213,7 @@ namespace Zensalix.Pages
         private void LoadGroups()
         {
             var counts = SchoolDataService.LoadGroupCounts();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SchoolConstants.LevelCount; i++)
             {
                 // A stored zero is shown as an empty box rather than "0".
                 _spinners[i].Value = counts[i] == 0 ? (double?)null : counts[i];
@@ -225,7 +225,7 @@ namespace Zensalix.Pages
         private void UpdateTotal()
         {
             int sum = 0;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SchoolConstants.LevelCount; i++)
                 sum += (int)(_spinners[i].Value ?? 0);
 
             TotalText.Text = "المجموع: " + sum + " فوج";
@@ -233,8 +233,8 @@ namespace Zensalix.Pages
 
         private void SaveGroupsButton_Click(object sender, RoutedEventArgs e)
         {
-            int[] counts = new int[4];
-            for (int i = 0; i < 4; i++)
+            int[] counts = new int[SchoolConstants.LevelCount];
+            for (int i = 0; i < SchoolConstants.LevelCount; i++)
                 counts[i] = (int)(_spinners[i].Value ?? 0);
 
             SchoolDataService.SaveGroupCounts(counts);

@@ -903,7 +903,7 @@ namespace Zensalix.Pages
                 return;
             }
 
-            for (var i = 0; i < 4; i++)
+            for (var i = 0; i < SchoolConstants.LevelCount; i++)
             {
                 // One column per level, each at least 168 wide. The ScrollViewer scrolls sideways
                 // when the space is narrower.
@@ -915,8 +915,8 @@ namespace Zensalix.Pages
             }
             AssignGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            var buckets = new List<(SchoolGroup group, int gIdx)>[4];
-            for (var i = 0; i < 4; i++)
+            var buckets = new List<(SchoolGroup group, int gIdx)>[SchoolConstants.LevelCount];
+            for (var i = 0; i < SchoolConstants.LevelCount; i++)
             {
                 buckets[i] = new List<(SchoolGroup, int)>();
             }
@@ -926,7 +926,7 @@ namespace Zensalix.Pages
                 // Groups with a level outside 0..3 have no column and get no row. gIdx is the
                 // index into _groups, stored in each combo's Tag so the handlers can find the
                 // group.
-                if (g.LevelIndex >= 0 && g.LevelIndex < 4)
+                if (g.LevelIndex >= 0 && g.LevelIndex < SchoolConstants.LevelCount)
                 {
                     buckets[g.LevelIndex].Add((g, gIdx));
                 }
@@ -937,7 +937,7 @@ namespace Zensalix.Pages
             _updating = true;
             try
             {
-                for (var level = 0; level < 4; level++)
+                for (var level = 0; level < SchoolConstants.LevelCount; level++)
                 {
                     var card = BuildLevelAssignCard(level, buckets[level]);
                     Grid.SetColumn(card, level);

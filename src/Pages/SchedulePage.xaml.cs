@@ -519,7 +519,7 @@ namespace Zensalix.Pages
             // The "all" chip uses index -1 and shows as selected only when all four levels are.
             LevelTargetsPanel.Children.Add(MakeLevelChip("الكل", -1, AllLevelsSelected()));
             // SchoolConstants.LevelCodes must have at least four entries.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SchoolConstants.LevelCount; i++)
                 LevelTargetsPanel.Children.Add(MakeLevelChip(SchoolConstants.LevelCodes[i], i, _selectedLevels[i]));
 
             if (LevelApplyHint != null)
@@ -598,7 +598,7 @@ namespace Zensalix.Pages
                 if (_selectedLevels[i]) list.Add(i);
             // An empty selection is treated as all four levels.
             if (list.Count == 0)
-                for (int i = 0; i < 4; i++) list.Add(i);
+                for (int i = 0; i < SchoolConstants.LevelCount; i++) list.Add(i);
             return list;
         }
 
@@ -607,7 +607,7 @@ namespace Zensalix.Pages
             var sel = SelectedLevelIndices();
             // Four selected levels are described as all levels. Otherwise the ordinals of the
             // selected indices are joined, e.g. 0 and 2 give the first and third.
-            if (sel.Count >= 4) return "يُطبَّق على كل المستويات";
+            if (sel.Count >= SchoolConstants.LevelCount) return "يُطبَّق على كل المستويات";
             var names = sel.Where(i => i >= 0 && i < LevelOrdinals.Length)
                            .Select(i => LevelOrdinals[i]).ToList();
             if (names.Count == 0) return "يُطبَّق على كل المستويات";

@@ -39,8 +39,8 @@ namespace Zensalix.Pages
         /// Sized 14 to cover subject indices 0 to 13, the same range the loops and assignment
         /// bounds use.
         /// </summary>
-        private readonly bool[] _selectedSubjects = new bool[14];
-        private readonly Border[] _subjectBadges = new Border[14];
+        private readonly bool[] _selectedSubjects = new bool[SchoolConstants.SubjectCount];
+        private readonly Border[] _subjectBadges = new Border[SchoolConstants.SubjectCount];
 
         public TeacherConstraintsPage()
         {
@@ -155,7 +155,7 @@ namespace Zensalix.Pages
         private void BuildSubjectBadges()
         {
             SubjectsBadgesPanel.Children.Clear();
-            for (int si = 0; si < 14; si++)
+            for (int si = 0; si < SchoolConstants.SubjectCount; si++)
             {
                 // Indices 8 and 10 get no badge. They are reached only through the grouped check
                 // in TeacherMatchesAnySubject.
@@ -213,7 +213,7 @@ namespace Zensalix.Pages
 
         private void RefreshSubjectBadgeStyles()
         {
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (_subjectBadges[i] != null)
                     ApplyBadgeStyle(_subjectBadges[i], i, _selectedSubjects[i]);
@@ -244,7 +244,7 @@ namespace Zensalix.Pages
         private List<int> SelectedSubjectIndices()
         {
             var result = new List<int>();
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                 if (_selectedSubjects[i]) result.Add(i);
             return result;
         }
@@ -472,8 +472,8 @@ namespace Zensalix.Pages
                 // The bounds match the curriculum shape used here, 4 levels by 14 subjects.
                 // Out-of-range assignments are skipped instead of throwing.
                 if (a.LevelIndex < 0 || a.SubjectIndex < 0 ||
-                    a.LevelIndex >= 4 ||
-                    a.SubjectIndex >= 14)
+                    a.LevelIndex >= SchoolConstants.LevelCount ||
+                    a.SubjectIndex >= SchoolConstants.SubjectCount)
                     continue;
                 var entry = _curriculum[a.LevelIndex, a.SubjectIndex];
                 if (entry != null) sum += entry.ScheduleUnits;
@@ -493,7 +493,7 @@ namespace Zensalix.Pages
             foreach (Assignment a in _assignments)
             {
                 if (a == null || a.TeacherId != teacherId) continue;
-                if (a.LevelIndex < 0 || a.LevelIndex >= 4) continue;
+                if (a.LevelIndex < 0 || a.LevelIndex >= SchoolConstants.LevelCount) continue;
                 if (!levels.Contains(a.LevelIndex))
                     levels.Add(a.LevelIndex);
             }

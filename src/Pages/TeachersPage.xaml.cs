@@ -58,7 +58,7 @@ namespace Zensalix.Pages
             int selSubj = FilterSubjectBox.SelectedIndex;
             FilterSubjectBox.Items.Clear();
             FilterSubjectBox.Items.Add("كل المواد");
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (SchoolConstants.SubjectShowsInTeacherCounts(i))
                     FilterSubjectBox.Items.Add(SchoolConstants.TeacherCountDisplayName(i));
@@ -176,7 +176,7 @@ namespace Zensalix.Pages
             // The combo skips subjects hidden from teacher counts, so a combo index is not a
             // subject index. The display name is mapped back instead. For example, if subject 1 is
             // hidden, combo item 2 is subject 2.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                 if (SchoolConstants.SubjectShowsInTeacherCounts(i) && SchoolConstants.TeacherCountDisplayName(i) == disp)
                     return i;
             return -1;
@@ -314,7 +314,7 @@ namespace Zensalix.Pages
             if (_curriculum == null) return 0;
             // The curriculum is read as 4 levels by 14 subjects. An index outside that range, an
             // empty cell or an unloaded curriculum counts as 0 hours.
-            if (level < 0 || level >= 4 || subject < 0 || subject >= 14)
+            if (level < 0 || level >= SchoolConstants.LevelCount || subject < 0 || subject >= SchoolConstants.SubjectCount)
                 return 0;
             var e = _curriculum[level, subject];
             return e != null ? e.ScheduleUnits : 0;

@@ -68,7 +68,7 @@ namespace Zensalix.Services
             var order = new List<int>();
             // Subjects 8 and 10 are handled as parts of 7. Subject 9 is handled together with 0.
             // Subject 11 is skipped here so it can be added last.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (i == 8 || i == 10) continue;
                 if (i == 9 || i == 11) continue;
@@ -144,7 +144,7 @@ namespace Zensalix.Services
             if (teachers == null) teachers = new List<Teacher>();
             if (groups == null) groups = new List<SchoolGroup>();
             // Subjects outside 0–13 give back an empty result and leave assignments untouched.
-            if (subject < 0 || subject >= 14) return result;
+            if (subject < 0 || subject >= SchoolConstants.SubjectCount) return result;
 
             // اختيار أحد أجزاء الاجتماعيات يُحوَّل إلى المادة بكامل أجزائها.
             if (subject == 8 || subject == 10) subject = 7;
@@ -555,8 +555,8 @@ namespace Zensalix.Services
             // Levels outside 0–3 and subjects outside 0–13 count as inactive, so those indices are
             // never used to read the array.
             return curriculum != null
-                && level >= 0 && level < 4
-                && subject >= 0 && subject < 14
+                && level >= 0 && level < SchoolConstants.LevelCount
+                && subject >= 0 && subject < SchoolConstants.SubjectCount
                 && curriculum[level, subject] != null
                 && curriculum[level, subject].IsActive;
         }

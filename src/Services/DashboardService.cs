@@ -42,11 +42,11 @@ namespace Zensalix.Services
         {
             // Four levels by fourteen subjects. LoadUncached, Save, LevelWeeklyTotal and
             // LevelRattrapageCount repeat these bounds and must change with them.
-            var table = new CurriculumEntry[4, 14];
+            var table = new CurriculumEntry[SchoolConstants.LevelCount, SchoolConstants.SubjectCount];
 
-            for (var l = 0; l < 4; l++)
+            for (var l = 0; l < SchoolConstants.LevelCount; l++)
             {
-                for (var s = 0; s < 14; s++)
+                for (var s = 0; s < SchoolConstants.SubjectCount; s++)
                 {
                     table[l, s] = new CurriculumEntry();
                 }
@@ -196,7 +196,7 @@ namespace Zensalix.Services
 
                 // Rows outside the 4 × 14 grid are ignored. If a cell has duplicate rows, the
                 // later row read overwrites the earlier one.
-                if (l < 0 || l >= 4 || s < 0 || s >= 14) continue;
+                if (l < 0 || l >= SchoolConstants.LevelCount || s < 0 || s >= SchoolConstants.SubjectCount) continue;
 
                 var entry = table[l, s];
                 // Stored values are clamped again on read, so a value edited outside the app comes
@@ -219,9 +219,9 @@ namespace Zensalix.Services
             {
                 AccessDb.Execute(conn, tx, "DELETE FROM CurriculumEntries");
 
-                for (var l = 0; l < 4; l++)
+                for (var l = 0; l < SchoolConstants.LevelCount; l++)
                 {
-                    for (var s = 0; s < 14; s++)
+                    for (var s = 0; s < SchoolConstants.SubjectCount; s++)
                     {
                         var entry = table[l, s];
                         // A null cell is written as a fresh entry. The caller's array itself is
@@ -249,7 +249,7 @@ namespace Zensalix.Services
         public static int LevelWeeklyTotal(CurriculumEntry[,] table, int level)
         {
             // A null table or a level outside 0..3 yields 0 rather than throwing.
-            if (table == null || level < 0 || level >= 4) return 0;
+            if (table == null || level < 0 || level >= SchoolConstants.LevelCount) return 0;
 
             // First pass: all non-parallel subjects count fully.
             var arIdx = SubjectIndex("AR");
@@ -260,7 +260,7 @@ namespace Zensalix.Services
             var snvIdx = SubjectIndex("SNV");
 
             var total = 0;
-            for (var s = 0; s < 14; s++)
+            for (var s = 0; s < SchoolConstants.SubjectCount; s++)
             {
                 var entry = table[level, s];
                 if (entry == null) continue;
@@ -298,9 +298,9 @@ namespace Zensalix.Services
         {
             // Counts flagged subjects, not hours. A flagged subject with zero hours is still
             // counted.
-            if (table == null || level < 0 || level >= 4) return 0;
+            if (table == null || level < 0 || level >= SchoolConstants.LevelCount) return 0;
             var n = 0;
-            for (var s = 0; s < 14; s++)
+            for (var s = 0; s < SchoolConstants.SubjectCount; s++)
             {
                 if (table[level, s] != null && table[level, s].HasRattrapage) n++;
             }
@@ -341,7 +341,7 @@ namespace Zensalix.Services
             var builder = new System.Text.StringBuilder();
             builder.AppendLine(SchoolConstants.LevelNames[level]);
 
-            for (var s = 0; s < 14; s++)
+            for (var s = 0; s < SchoolConstants.SubjectCount; s++)
             {
                 var entry = table[level, s];
                 // Inactive subjects are left out of the list but still pass through the weekly

@@ -111,7 +111,7 @@ namespace Zensalix.Services
             foreach (var a in assignments)
             {
                 // The bounds 14 subjects and 4 levels match those in SubjectUnits.
-                if (a.SubjectIndex < 0 || a.SubjectIndex >= 14) continue;
+                if (a.SubjectIndex < 0 || a.SubjectIndex >= SchoolConstants.SubjectCount) continue;
                 if (SubjectUnits(curriculum, a.LevelIndex, a.SubjectIndex) > 0)
                     subjects.Add(a.SubjectIndex);
             }
@@ -120,9 +120,9 @@ namespace Zensalix.Services
 
             // No assignments yet: count any curriculum subject with hours > 0.
             int n = 0;
-            for (int subject = 0; subject < 14; subject++)
+            for (int subject = 0; subject < SchoolConstants.SubjectCount; subject++)
             {
-                for (int level = 0; level < 4; level++)
+                for (int level = 0; level < SchoolConstants.LevelCount; level++)
                 {
                     // The break counts a subject once, however many levels give it hours.
                     if (SubjectUnits(curriculum, level, subject) > 0) { n++; break; }
@@ -172,8 +172,8 @@ namespace Zensalix.Services
         {
             // Any index outside 4 levels × 14 subjects, or a null entry, gives 0 units. Callers
             // rely on units > 0 to know the indices are in range.
-            return curriculum != null && level >= 0 && level < 4 &&
-                   subject >= 0 && subject < 14
+            return curriculum != null && level >= 0 && level < SchoolConstants.LevelCount &&
+                   subject >= 0 && subject < SchoolConstants.SubjectCount
                 ? curriculum[level, subject]?.ScheduleUnits ?? 0 : 0;
         }
 
@@ -456,7 +456,7 @@ namespace Zensalix.Services
         {
             // Curriculum subjects get the colour of their index, the same one used when stats come
             // from assignments.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (string.Equals(SchoolConstants.SubjectNames[i], name, StringComparison.OrdinalIgnoreCase))
                     return SubjectPalette[i % SubjectPalette.Length];

@@ -202,7 +202,7 @@ namespace Zensalix.Services
                     // Subject indexes are 0..13. Rows with a null or out-of-range index, or a
                     // blank hour name, are skipped, and a repeated hour for the same subject is
                     // added once.
-                    if (si < 0 || si >= 14 || h.Length == 0)
+                    if (si < 0 || si >= SchoolConstants.SubjectCount || h.Length == 0)
                     {
                         continue;
                     }
@@ -231,7 +231,7 @@ namespace Zensalix.Services
                 {
                     int si = r["SubjectIndex"] == DBNull.Value ? -1 : Convert.ToInt32(r["SubjectIndex"]);
                     string h = (Convert.ToString(r["HourName"]) ?? "").Trim();
-                    if (si < 0 || si >= 14 || h.Length == 0)
+                    if (si < 0 || si >= SchoolConstants.SubjectCount || h.Length == 0)
                     {
                         continue;
                     }
@@ -286,7 +286,7 @@ namespace Zensalix.Services
                 }
                 if (globalHours.Count > 0)
                 {
-                    for (int si = 0; si < 14; si++)
+                    for (int si = 0; si < SchoolConstants.SubjectCount; si++)
                     {
                         if (!c.PreferredSubjects[si])
                         {
@@ -339,17 +339,17 @@ namespace Zensalix.Services
             c.ArtPreferredRoomTypes = SingleTypeList(c.ArtPreferredRoomTypes, Default().ArtPreferredRoomTypes);
             // The arrays are replaced when null or not 14 long, because the loops below index
             // 0..13 directly.
-            if (c.PreferredSubjects == null || c.PreferredSubjects.Length != 14)
+            if (c.PreferredSubjects == null || c.PreferredSubjects.Length != SchoolConstants.SubjectCount)
             {
-                c.PreferredSubjects = new bool[14];
+                c.PreferredSubjects = new bool[SchoolConstants.SubjectCount];
             }
             if (c.PreferredHoursBySubject == null)
             {
                 c.PreferredHoursBySubject = new Dictionary<int, List<string>>();
             }
-            if (c.RejectedSubjects == null || c.RejectedSubjects.Length != 14)
+            if (c.RejectedSubjects == null || c.RejectedSubjects.Length != SchoolConstants.SubjectCount)
             {
-                c.RejectedSubjects = new bool[14];
+                c.RejectedSubjects = new bool[SchoolConstants.SubjectCount];
             }
             if (c.RejectedHoursBySubject == null)
             {
@@ -357,7 +357,7 @@ namespace Zensalix.Services
             }
             // Flags are rebuilt from the dictionary, not kept from the caller, so a flag without
             // hours is not saved.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 c.PreferredSubjects[i] = false;
             }
@@ -373,7 +373,7 @@ namespace Zensalix.Services
                     .ToList();
                 // Keys outside 0..13 and subjects left with no hour are dropped. After this loop a
                 // subject is flagged exactly when it has at least one hour.
-                if (hours.Count == 0 || pair.Key < 0 || pair.Key >= 14)
+                if (hours.Count == 0 || pair.Key < 0 || pair.Key >= SchoolConstants.SubjectCount)
                 {
                     c.PreferredHoursBySubject.Remove(pair.Key);
                     continue;
@@ -381,7 +381,7 @@ namespace Zensalix.Services
                 c.PreferredHoursBySubject[pair.Key] = hours;
                 c.PreferredSubjects[pair.Key] = true;
             }
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 c.RejectedSubjects[i] = false;
             }
@@ -392,7 +392,7 @@ namespace Zensalix.Services
                     .Select(h => h.Trim())
                     .Distinct()
                     .ToList();
-                if (hours.Count == 0 || pair.Key < 0 || pair.Key >= 14)
+                if (hours.Count == 0 || pair.Key < 0 || pair.Key >= SchoolConstants.SubjectCount)
                 {
                     c.RejectedHoursBySubject.Remove(pair.Key);
                     continue;

@@ -434,7 +434,7 @@ namespace Zensalix.Services
         public static bool InfoSousGroupesAllowed()
         {
             CurriculumEntry[,] cur = CurriculumService.Load();
-            for (int li = 0; li < 4; li++)
+            for (int li = 0; li < SchoolConstants.LevelCount; li++)
                 if (cur[li, 11].ScheduleUnits >= 2) return true;
             return false;
         }
@@ -442,7 +442,7 @@ namespace Zensalix.Services
         /// <summary>مستوى مؤهل للتفويج الفرعي للإعلام الآلي: 2 ساعة معلوماتية في المقرر.</summary>
         public static bool InfoTefwijEligibleAtLevel(int levelIndex)
         {
-            if (levelIndex < 0 || levelIndex >= 4) return false;
+            if (levelIndex < 0 || levelIndex >= SchoolConstants.LevelCount) return false;
             return CurriculumService.Load()[levelIndex, 11].ScheduleUnits >= 2;
         }
 
@@ -450,7 +450,7 @@ namespace Zensalix.Services
         public static bool InfoArtTefwijAllowed()
         {
             CurriculumEntry[,] cur = CurriculumService.Load();
-            for (int li = 0; li < 4; li++)
+            for (int li = 0; li < SchoolConstants.LevelCount; li++)
                 if (InfoArtTefwijEligible(cur, li)) return true;
             return false;
         }
@@ -458,13 +458,13 @@ namespace Zensalix.Services
         /// <summary>مستوى مؤهل للتفويج المزدوج الإعلام + فنية: 2 ساعة معلوماتية + 2 ساعة تربية فنية في المقرر.</summary>
         public static bool InfoArtTefwijEligibleAtLevel(int levelIndex)
         {
-            if (levelIndex < 0 || levelIndex >= 4) return false;
+            if (levelIndex < 0 || levelIndex >= SchoolConstants.LevelCount) return false;
             return InfoArtTefwijEligible(CurriculumService.Load(), levelIndex);
         }
 
         private static bool InfoArtTefwijEligible(CurriculumEntry[,] curriculum, int levelIndex)
         {
-            if (curriculum == null || levelIndex < 0 || levelIndex >= 4) return false;
+            if (curriculum == null || levelIndex < 0 || levelIndex >= SchoolConstants.LevelCount) return false;
             // Both column 11 and column 12 need at least 2 units. One unit in either column
             // disqualifies the level.
             return curriculum[levelIndex, 11].ScheduleUnits >= 2

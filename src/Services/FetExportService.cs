@@ -129,7 +129,7 @@ namespace Zensalix.Services
             {
                 // Allows four levels (0..3) and fourteen subjects (0..13), the ranges every
                 // curriculum loop uses. Each assignment must also name an existing group.
-                if (a.LevelIndex < 0 || a.LevelIndex >= 4 || a.SubjectIndex < 0 || a.SubjectIndex >= 14 ||
+                if (a.LevelIndex < 0 || a.LevelIndex >= SchoolConstants.LevelCount || a.SubjectIndex < 0 || a.SubjectIndex >= SchoolConstants.SubjectCount ||
                     !s.Groups.Any(g => g.LevelIndex == a.LevelIndex && g.GroupNum == a.GroupNum))
                 {
                     message = "يوجد إسناد مرتبط بفوج أو مادة غير صالحة. راجع الإسنادات.";
@@ -166,8 +166,8 @@ namespace Zensalix.Services
             {
                 if (group == null) continue;
                 int level = group.LevelIndex;
-                if (level < 0 || level >= 4) continue;
-                for (int subject = 0; subject < 14; subject++)
+                if (level < 0 || level >= SchoolConstants.LevelCount) continue;
+                for (int subject = 0; subject < SchoolConstants.SubjectCount; subject++)
                 {
                     if (s.Curriculum[level, subject] == null || !s.Curriculum[level, subject].IsActive) continue;
                     int teacherId = SchoolDataService.GetAssignmentTeacherId(s.Assignments, level, group.GroupNum, subject);
@@ -422,8 +422,8 @@ namespace Zensalix.Services
                 s.FrTd[g] = ComponentHours(s.Curriculum[level, SubjectFr], KindTd);
                 s.EnTd[g] = ComponentHours(s.Curriculum[level, SubjectEn], KindTd);
                 s.Art[g] = ComponentHours(s.Curriculum[level, SubjectArt], KindCr);
-                s.Rat[g] = new int[14];
-                for (int sub = 0; sub < 14; sub++)
+                s.Rat[g] = new int[SchoolConstants.SubjectCount];
+                for (int sub = 0; sub < SchoolConstants.SubjectCount; sub++)
                     s.Rat[g][sub] = ComponentHours(s.Curriculum[level, sub], KindRat);
             }
 
@@ -734,7 +734,7 @@ namespace Zensalix.Services
         {
             RattrapageSettings settings = s.RattrapageSettings ?? RattrapageSettings.Default;
             RattrapageSettingsService.Normalize(settings);
-            for (int subject = 0; subject < 14; subject++)
+            for (int subject = 0; subject < SchoolConstants.SubjectCount; subject++)
             {
                 var allRattrapageIds = new List<int>();
                 foreach (var teacher in s.Teachers)
@@ -1581,7 +1581,7 @@ namespace Zensalix.Services
         private static void WriteSubjects(StringBuilder x, ExportState s)
         {
             Line(x, "  <Subjects_List>");
-            for (int sub = 0; sub < 14; sub++)
+            for (int sub = 0; sub < SchoolConstants.SubjectCount; sub++)
                 for (int kind = 0; kind <= 3; kind++)
                 {
                     // Every subject's course component is listed. TD, TP and catch-up are listed
@@ -1607,7 +1607,7 @@ namespace Zensalix.Services
                     Element(x, 3, "Mornings_Afternoons_Behavior", "Unrestricted");
                 Element(x, 3, "Target_Number_of_Hours", "0");
                 Line(x, "      <Qualified_Subjects>");
-                for (int sub = 0; sub < 14; sub++)
+                for (int sub = 0; sub < SchoolConstants.SubjectCount; sub++)
                     if (SchoolConstants.TeacherCanTeach(t, sub))
                         for (int kind = 0; kind <= 3; kind++)
                             if (HasComponent(s.Curriculum, sub, kind))
@@ -1622,7 +1622,7 @@ namespace Zensalix.Services
         private static void WriteStudents(StringBuilder x, ExportState s)
         {
             Line(x, "  <Students_List>");
-            for (int level = 0; level < 4; level++)
+            for (int level = 0; level < SchoolConstants.LevelCount; level++)
             {
                 // Levels with no groups are skipped. Each group gets subgroups for halves A and B,
                 // which the split activities name.
@@ -1677,7 +1677,7 @@ namespace Zensalix.Services
             // Study blocks on unknown days or inactive hours, or with a level outside 0..3, are
             // dropped.
             var validStudy = s.StudyBlocks.Where(b => b != null && s.Days.Contains(b.DayName)
-                && s.ActiveHours.Contains(b.HourName) && b.LevelIndex >= 0 && b.LevelIndex < 4).ToList();
+                && s.ActiveHours.Contains(b.HourName) && b.LevelIndex >= 0 && b.LevelIndex < SchoolConstants.LevelCount).ToList();
             var breakSlots = CollectBreakSlots(s);
             if (breakSlots.Count > 0)
             {
@@ -1800,7 +1800,7 @@ namespace Zensalix.Services
                 foreach (var kv in s.Extra.PreferredHoursBySubject)
                 {
                     int si = kv.Key;
-                    if (si < 0 || si >= 14) continue;
+                    if (si < 0 || si >= SchoolConstants.SubjectCount) continue;
                     var rawHours = (kv.Value ?? new List<string>()).Where(h => !string.IsNullOrWhiteSpace(h)).ToList();
                     // Hours not in ActiveHours are dropped. If that leaves none, the raw names are
                     // used.
@@ -1841,7 +1841,7 @@ namespace Zensalix.Services
                 foreach (var kv in s.Extra.RejectedHoursBySubject)
                 {
                     int si = kv.Key;
-                    if (si < 0 || si >= 14) continue;
+                    if (si < 0 || si >= SchoolConstants.SubjectCount) continue;
                     var rawHours = (kv.Value ?? new List<string>()).Where(h => !string.IsNullOrWhiteSpace(h)).ToList();
                     var hours = rawHours.Where(s.ActiveHours.Contains).Distinct().ToList();
                     if (hours.Count == 0) hours = rawHours.Distinct().ToList();
@@ -2290,7 +2290,7 @@ namespace Zensalix.Services
                 Line(x, "    </ConstraintStudentsSetHomeRoom>");
             }
             WriteMobileGroupRoomConstraints(x, s);
-            for (int sub = 0; sub < 14; sub++)
+            for (int sub = 0; sub < SchoolConstants.SubjectCount; sub++)
                 for (int kind = 0; kind <= 3; kind++)
                 {
                     if (!HasScheduledComponent(s.Curriculum, sub, kind)) continue;
@@ -2944,7 +2944,7 @@ namespace Zensalix.Services
         private static void WriteStudentsSetNotAvailableTimes(StringBuilder x, ExportState s, List<TimeSlot> validStudy)
         {
             if (validStudy == null || validStudy.Count == 0) return;
-            for (int level = 0; level < 4; level++)
+            for (int level = 0; level < SchoolConstants.LevelCount; level++)
             {
                 // Writes one not-available list per level year, taken from that level's study
                 // blocks, with repeats by day and hour removed. Levels without groups are skipped.
@@ -3016,7 +3016,7 @@ namespace Zensalix.Services
         /// </summary>
         private static bool HasScheduledComponent(Zensalix.Models.CurriculumEntry[,] curriculum, int subject, int kind)
         {
-            for (int level = 0; level < 4; level++)
+            for (int level = 0; level < SchoolConstants.LevelCount; level++)
                 if (ComponentHours(curriculum[level, subject], kind) > 0) return true;
             return false;
         }
@@ -3027,7 +3027,7 @@ namespace Zensalix.Services
         private static bool HasComponent(Zensalix.Models.CurriculumEntry[,] curriculum, int subject, int kind)
         {
             if (kind == 0) return true; // CR مسجل دائماً
-            for (int level = 0; level < 4; level++)
+            for (int level = 0; level < SchoolConstants.LevelCount; level++)
                 if (ComponentHours(curriculum[level, subject], kind) > 0) return true;
             return false;
         }

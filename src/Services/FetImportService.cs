@@ -11,8 +11,8 @@ namespace Zensalix.Services
     /// <summary>استيراد ملف/مجلد نتائج FET وتحويله إلى بيانات النظام وجدوله مع أسماء عربية.</summary>
     public static class FetImportService
     {
-        private const int LevelCount = 4;
-        private const int SubjectCount = 14;
+        private const int LevelCount = SchoolConstants.LevelCount;
+        private const int SubjectCount = SchoolConstants.SubjectCount;
         private const int ComponentCount = 4;
         private const int RoomTypeCount = 5;
 

@@ -87,7 +87,7 @@ namespace Zensalix.Services
             if (!TryGuessGroupNum(n, y, out groupNum))
                 groupNum = 1;
 
-            return levelIndex >= 0 && levelIndex < 4 && groupNum >= 1;
+            return levelIndex >= 0 && levelIndex < SchoolConstants.LevelCount && groupNum >= 1;
         }
 
         public static bool TryGuessLevel(string? text, out int levelIndex)

@@ -80,7 +80,7 @@ internal static class FetSubjectNameGuess
         if (q.Length == 0 && qCompact.Length == 0) return list;
 
         // Assumes SubjectNames holds at least 14 entries.
-        for (int i = 0; i < 14; i++)
+        for (int i = 0; i < SchoolConstants.SubjectCount; i++)
         {
             var cand = SubjectCatalog.FoldArabic(SchoolConstants.SubjectNames[i]);
             var candCompact = CompactLetters(cand);

@@ -24,7 +24,7 @@ namespace Zensalix.Services
         /// Subject indexes run 0 to 13. This is also the column count read from the curriculum
         /// array.
         /// </summary>
-        private const int MaxSubjects = 14;
+        private const int MaxSubjects = SchoolConstants.SubjectCount;
 
         public static List<RattrapagePreferredSlot> Load()
         {

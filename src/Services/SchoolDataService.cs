@@ -106,7 +106,7 @@ namespace Zensalix.Services
         internal static int[] LoadTeacherCountsUncached()
         {
             // There are 14 subject slots. Out-of-range subject indexes are dropped.
-            var counts = new int[14];
+            var counts = new int[SchoolConstants.SubjectCount];
             foreach (DataRow row in AccessDb.Query(
                 "SELECT SubjectIndex, TeacherCount FROM TeacherCounts").Rows)
             {
@@ -132,7 +132,7 @@ namespace Zensalix.Services
             AccessDb.RunInTransaction((conn, tx) =>
             {
                 AccessDb.Execute(conn, tx, "DELETE FROM TeacherCounts");
-                for (int i = 0; i < 14; i++)
+                for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                 {
                     // Subjects hidden from the teacher-count screen get no row, so they read back
                     // as zero.
@@ -351,7 +351,7 @@ namespace Zensalix.Services
             int nextId = existingList.Count == 0 ? 1 : existingList.Max(t => t.Id) + 1;
             result = new List<Teacher>();
 
-            for (int subject = 0; subject < 14; subject++)
+            for (int subject = 0; subject < SchoolConstants.SubjectCount; subject++)
             {
                 if (!SchoolConstants.SubjectShowsInTeacherCounts(subject))
                 {
@@ -379,7 +379,7 @@ namespace Zensalix.Services
                         Name = displayName,
                         Email = found != null ? found.Email : string.Empty,
                         Phone = found != null ? found.Phone : string.Empty,
-                        Subjects = new bool[14]
+                        Subjects = new bool[SchoolConstants.SubjectCount]
                     };
 
                     // Each generated teacher always holds its own subject. For index 7 it also
@@ -396,7 +396,7 @@ namespace Zensalix.Services
                     // Subjects of the matched teacher are added on top. None are ever removed.
                     if (found?.Subjects != null)
                     {
-                        for (int s = 0; s < 14; s++)
+                        for (int s = 0; s < SchoolConstants.SubjectCount; s++)
                         {
                             if (found.Subjects[s])
                             {

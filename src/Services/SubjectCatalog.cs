@@ -23,13 +23,13 @@ namespace Zensalix.Services
         public static string Code(int subjectId)
         {
             // Valid ids are 0..13. Any other id gives an empty string rather than an exception.
-            if (subjectId < 0 || subjectId >= 14) return "";
+            if (subjectId < 0 || subjectId >= SchoolConstants.SubjectCount) return "";
             return SchoolConstants.SubjectCodes[subjectId];
         }
 
         public static string BaseName(int subjectId)
         {
-            if (subjectId < 0 || subjectId >= 14) return "";
+            if (subjectId < 0 || subjectId >= SchoolConstants.SubjectCount) return "";
             return SchoolConstants.SubjectNames[subjectId];
         }
 
@@ -231,7 +231,7 @@ namespace Zensalix.Services
             // For each index, an exact name or code match is tried, then a folded match.
             // Containment needs at least 3 folded characters on the contained side. The lowest
             // matching index wins.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (string.Equals(SchoolConstants.SubjectNames[i], s, StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(SchoolConstants.SubjectCodes[i], s, StringComparison.OrdinalIgnoreCase))
@@ -251,7 +251,7 @@ namespace Zensalix.Services
             }
 
             // Containment (mixed bilingual string e.g. suffix TP + name in another language inside the same row)
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 string name = SchoolConstants.SubjectNames[i];
                 if (s.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)

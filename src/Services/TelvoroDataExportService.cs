@@ -86,7 +86,7 @@ namespace Zensalix.Services
                 });
 
             var subjects = new List<object>();
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                 subjects.Add(new Dictionary<string, object>
                 {
                     { "index", i },
@@ -127,7 +127,7 @@ namespace Zensalix.Services
                 // Subject flags map by position to subject codes. A null or short flags array
                 // counts the missing positions as not taught.
                 var subjectCodes = new List<string>();
-                for (int i = 0; i < 14; i++)
+                for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                     if (t.Subjects != null && i < t.Subjects.Length && t.Subjects[i])
                         subjectCodes.Add(SchoolConstants.SubjectCodes[i]);
 
@@ -167,8 +167,8 @@ namespace Zensalix.Services
         {
             var list = new List<object>();
             if (table == null) return list;
-            for (int li = 0; li < 4; li++)
-                for (int si = 0; si < 14; si++)
+            for (int li = 0; li < SchoolConstants.LevelCount; li++)
+                for (int si = 0; si < SchoolConstants.SubjectCount; si++)
                 {
                     var e = table[li, si];
                     if (e == null) continue;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Linq;
+using Zensalix.Models;
 using Zensalix.Services.Access;
 
 namespace Zensalix.Services;
@@ -97,7 +98,7 @@ public static class TimeConstraintsService
             if (dt.Columns.Contains("LevelIndex") && r["LevelIndex"] != DBNull.Value)
             {
                 int li = Convert.ToInt32(r["LevelIndex"]);
-                if (li >= 0 && li < 4)
+                if (li >= 0 && li < SchoolConstants.LevelCount)
                     levels = new[] { li };
             }
 
@@ -127,7 +128,7 @@ public static class TimeConstraintsService
                 int li = b.LevelIndex;
                 // An out-of-range level is saved as four rows, one per level. This mirrors how
                 // loading expands a level-less row.
-                if (li < 0 || li >= 4)
+                if (li < 0 || li >= SchoolConstants.LevelCount)
                 {
                     for (int i = 0; i < 4; i++)
                         AccessDb.Execute(c, tx,
@@ -156,7 +157,7 @@ public static class TimeConstraintsService
 
     public static bool HasTimeSlot(IList<TimeSlot> blocks, string day, string hour, int levelIndex)
     {
-        if (blocks == null || levelIndex < 0 || levelIndex >= 4) return false;
+        if (blocks == null || levelIndex < 0 || levelIndex >= SchoolConstants.LevelCount) return false;
         string k = Key(day, hour, levelIndex);
         return blocks.Any(b => b != null && Key(b.DayName, b.HourName, b.LevelIndex) == k);
     }
@@ -184,7 +185,7 @@ public static class TimeConstraintsService
         day = (day ?? "").Trim();
         hour = (hour ?? "").Trim();
         if (day.Length == 0 || hour.Length == 0) return;
-        if (levelIndex < 0 || levelIndex >= 4) return;
+        if (levelIndex < 0 || levelIndex >= SchoolConstants.LevelCount) return;
         // Keeps at most one entry per trimmed day, hour and level.
         if (HasTimeSlot(blocks, day, hour, levelIndex)) return;
         blocks.Add(new TimeSlot { DayName = day, HourName = hour, LevelIndex = levelIndex });
@@ -227,7 +228,7 @@ public static class TimeConstraintsService
     public static void ToggleTimeSlotForLevels(List<TimeSlot> blocks, string day, string hour, IList<int> levels)
     {
         if (blocks == null || levels == null || levels.Count == 0) return;
-        var lv = levels.Where(l => l >= 0 && l < 4).Distinct().ToList();
+        var lv = levels.Where(l => l >= 0 && l < SchoolConstants.LevelCount).Distinct().ToList();
         if (lv.Count == 0) return;
 
         if (HasTimeSlotForLevels(blocks, day, hour, lv))
@@ -250,7 +251,7 @@ public static class TimeConstraintsService
     public static void ClearStudyBlocksForLevels(List<TimeSlot> blocks, IList<int> levels)
     {
         if (blocks == null || levels == null) return;
-        var set = new HashSet<int>(levels.Where(l => l >= 0 && l < 4));
+        var set = new HashSet<int>(levels.Where(l => l >= 0 && l < SchoolConstants.LevelCount));
         if (set.Count == 0) return;
         // The set holds distinct valid levels, so a count of 4 means every level, and the whole
         // list is cleared.
@@ -270,7 +271,7 @@ public static class TimeConstraintsService
         IList<string> days, IList<string> hours, bool blockThem, IList<int> levels)
     {
         if (blocks == null || days == null || hours == null || levels == null) return;
-        var lv = levels.Where(l => l >= 0 && l < 4).Distinct().ToList();
+        var lv = levels.Where(l => l >= 0 && l < SchoolConstants.LevelCount).Distinct().ToList();
 
         foreach (string hour in hours)
         foreach (string day in days)
@@ -402,7 +403,7 @@ public static class TimeConstraintsService
                 int si = r["SubjectIndex"] == DBNull.Value ? -1 : Convert.ToInt32(r["SubjectIndex"]);
                 string day = (Convert.ToString(r["DayName"]) ?? "").Trim();
                 string hour = (Convert.ToString(r["HourName"]) ?? "").Trim();
-                if (si < 0 || si >= 14) continue;
+                if (si < 0 || si >= SchoolConstants.SubjectCount) continue;
                 if (day.Length == 0 || hour.Length == 0) continue;
                 list.Add(new SubjectTimeSlot { SubjectIndex = si, DayName = day, HourName = hour });
             }
@@ -423,7 +424,7 @@ public static class TimeConstraintsService
                 if (item == null) continue;
                 string day = (item.DayName ?? "").Trim();
                 string hour = (item.HourName ?? "").Trim();
-                if (item.SubjectIndex < 0 || item.SubjectIndex >= 14) continue;
+                if (item.SubjectIndex < 0 || item.SubjectIndex >= SchoolConstants.SubjectCount) continue;
                 if (day.Length == 0 || hour.Length == 0) continue;
                 AccessDb.Execute(c, tx,
                     "INSERT INTO SubjectTeacherNotAvailable (SubjectIndex, DayName, HourName) VALUES (?, ?, ?)",

@@ -999,7 +999,7 @@ namespace Zensalix.Services
             var best = string.Empty;
             // The bound 14 assumes SubjectNames has at least 14 entries. SubjectDisplayName and
             // PrimarySubjectForTeacher use the same bound.
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 var name = SchoolConstants.SubjectNames[i];
                 if (string.Equals(text, name, StringComparison.OrdinalIgnoreCase))
@@ -1011,7 +1011,7 @@ namespace Zensalix.Services
                 return best;
 
             var stripped = StripArabicArticle(text);
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 var name = SchoolConstants.SubjectNames[i];
                 if (string.Equals(stripped, StripArabicArticle(name), StringComparison.OrdinalIgnoreCase))
@@ -1068,7 +1068,7 @@ namespace Zensalix.Services
         {
             var teacher = FindTeacher(teacherName);
             if (teacher == null) return string.Empty;
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (teacher.Subjects != null && i < teacher.Subjects.Length && teacher.Subjects[i])
                     return SchoolConstants.TeacherCountDisplayName(i);
@@ -1113,7 +1113,7 @@ namespace Zensalix.Services
 
         private static string SubjectDisplayName(int subjectIndex)
         {
-            if (subjectIndex < 0 || subjectIndex >= 14) return string.Empty;
+            if (subjectIndex < 0 || subjectIndex >= SchoolConstants.SubjectCount) return string.Empty;
             return SchoolConstants.TeacherCountDisplayName(subjectIndex);
         }
 
@@ -1142,7 +1142,7 @@ namespace Zensalix.Services
                 return false;
 
             levelIndex = level - 1;
-            return levelIndex >= 0 && levelIndex < 4 && groupNum > 0;
+            return levelIndex >= 0 && levelIndex < SchoolConstants.LevelCount && groupNum > 0;
         }
 
         private static string SheetTitle(TimetableKind kind, string name)

@@ -1138,7 +1138,7 @@ namespace Zensalix.Services
                 || !int.TryParse(trimmed.Substring(marker + 1), out groupNum))
                 return false;
             levelIndex = studyYear - 1;
-            return levelIndex >= 0 && levelIndex < 4 && groupNum > 0;
+            return levelIndex >= 0 && levelIndex < SchoolConstants.LevelCount && groupNum > 0;
         }
 
         /// <summary>

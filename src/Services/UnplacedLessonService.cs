@@ -760,7 +760,7 @@ namespace Zensalix.Services
             if (!int.TryParse(s.Substring(0, sep), out level)) return false;
             if (!int.TryParse(s.Substring(sep + 1), out groupNum)) return false;
             levelIndex = level - 1;
-            return levelIndex >= 0 && levelIndex < 4 && groupNum > 0;
+            return levelIndex >= 0 && levelIndex < SchoolConstants.LevelCount && groupNum > 0;
         }
         private static string TagValue(string body, string tag)
         {

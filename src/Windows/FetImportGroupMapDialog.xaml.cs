@@ -115,7 +115,7 @@ namespace Zensalix.Windows {
             if (row == null) {
                 return;
             }
-            for (int index = 0; index < 14; index++) {
+            for (int index = 0; index < Zensalix.Models.SchoolConstants.SubjectCount; index++) {
                 if (string.Equals(Zensalix.Models.SchoolConstants.SubjectNames[index], suggestion, System.StringComparison.OrdinalIgnoreCase)) {
                     row.SubjectIndex = index;
                     return;

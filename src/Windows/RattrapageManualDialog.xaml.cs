@@ -28,7 +28,7 @@ namespace Zensalix.Windows
         /// Indexed by subject index, not by position in _subjects. BuildBadges throws for any
         /// subject index outside 0–13.
         /// </summary>
-        private readonly Border[] _badges = new Border[14];
+        private readonly Border[] _badges = new Border[SchoolConstants.SubjectCount];
         /// <summary>
         /// -1 means no subject is selected. That happens only when _subjects is empty.
         /// </summary>

@@ -21,7 +21,7 @@ namespace Zensalix.Windows
         /// Indexed by subject number 0–13. Subjects hidden from this dialog keep a null entry, so
         /// every loop over it must skip nulls.
         /// </summary>
-        private readonly TextBox[] _inputs = new TextBox[14];
+        private readonly TextBox[] _inputs = new TextBox[SchoolConstants.SubjectCount];
 
         public TeacherCountsDialog()
         {
@@ -43,7 +43,7 @@ namespace Zensalix.Windows
 
         private void BuildFields()
         {
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (!SchoolConstants.SubjectShowsInTeacherCounts(i))
                     continue;
@@ -141,7 +141,7 @@ namespace Zensalix.Windows
                 return;
             }
 
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
             {
                 if (_inputs[i] == null)
                     continue;
@@ -177,7 +177,7 @@ namespace Zensalix.Windows
         public TeacherEditDialog() : this(null)
         { }
 
-        private readonly CheckBox[] _checks = new CheckBox[14];
+        private readonly CheckBox[] _checks = new CheckBox[SchoolConstants.SubjectCount];
 
         public TeacherEditDialog(Teacher existing)
         {
@@ -268,7 +268,7 @@ namespace Zensalix.Windows
             // phone are still saved.
             if (!_subjectsLocked)
             {
-                for (int i = 0; i < 14; i++)
+                for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                     if (_checks[i] != null)
                         ResultTeacher.Subjects[i] = _checks[i].IsChecked == true;
                 SchoolDataService.MarkSocialStudiesSubjects(ResultTeacher.Subjects);

@@ -98,14 +98,14 @@ namespace Zensalix.Services.Access
         private static void MigrateSchoolCore(Dictionary<string, Dictionary<string, string>> school)
         {
             // Four levels, read from keys Level1 to Level4. A missing key counts as 0.
-            var groups = new int[4];
-            for (int i = 0; i < 4; i++)
+            var groups = new int[SchoolConstants.LevelCount];
+            for (int i = 0; i < SchoolConstants.LevelCount; i++)
                 groups[i] = IniFile.ReadInt(school, "Groups", "Level" + (i + 1), 0);
             SchoolDataService.SaveGroupCounts(groups);
 
             // Fourteen subjects, read from keys Subject1 to Subject14.
-            var counts = new int[14];
-            for (int i = 0; i < 14; i++)
+            var counts = new int[SchoolConstants.SubjectCount];
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                 counts[i] = IniFile.ReadInt(school, "TeacherCounts", "Subject" + (i + 1), 0);
             SchoolDataService.SaveTeacherCounts(counts);
 
@@ -157,9 +157,9 @@ namespace Zensalix.Services.Access
                 CurriculumService.Save(matrix);
                 return;
             }
-            for (int l = 0; l < 4; l++)
+            for (int l = 0; l < SchoolConstants.LevelCount; l++)
             {
-                for (int s = 0; s < 14; s++)
+                for (int s = 0; s < SchoolConstants.SubjectCount; s++)
                 {
                     // Keys look like L1_S<code>_CR, where the code is taken from SubjectCodes at
                     // index s.
@@ -308,7 +308,7 @@ namespace Zensalix.Services.Access
                 string d = IniFile.ReadString(school, "StudyBlocks", "Day" + i, string.Empty).Trim();
                 string h = IniFile.ReadString(school, "StudyBlocks", "Hour" + i, string.Empty).Trim();
                 if (d.Length == 0 || h.Length == 0) continue;
-                for (int lvl = 0; lvl < 4; lvl++)
+                for (int lvl = 0; lvl < SchoolConstants.LevelCount; lvl++)
                     TimeConstraintsService.AddTimeSlot(list, d, h, lvl);
             }
             TimeConstraintsService.SaveStudyBlocks(list);
@@ -371,7 +371,7 @@ namespace Zensalix.Services.Access
             if (hours.Count > 0)
             {
                 // النظام القديم كان توزيعاً واحداً للمواد المفضلة؛ ننسخه لجميع المواد المختارة.
-                for (int i = 0; i < 14; i++)
+                for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                     if (ec.PreferredSubjects[i]) ec.SetPreferredHours(i, hours);
             }
             ExtraConstraintsService.Save(ec);

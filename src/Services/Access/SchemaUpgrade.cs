@@ -123,7 +123,7 @@ namespace Zensalix.Services.Access
             using (SQLiteCommand c = AccessDb.NewCommand("SELECT COUNT(*) FROM Subjects", conn))
                 n = Convert.ToInt32(c.ExecuteScalar() ?? 0);
             if (n > 0) return;
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < SchoolConstants.SubjectCount; i++)
                 Exec(conn, "INSERT INTO Subjects (Id, Code, NameAr, SortOrder) VALUES (?,?,?,?)",
                     i, SchoolConstants.SubjectCodes[i], SchoolConstants.SubjectNames[i], i);
         }
@@ -147,7 +147,7 @@ namespace Zensalix.Services.Access
                 while (rd.Read())
                 {
                     int tid = Convert.ToInt32(rd["Id"]);
-                    bool[] f = new bool[14];
+                    bool[] f = new bool[SchoolConstants.SubjectCount];
                     SchoolDataService.SubjectFlagsFromString(Convert.ToString(rd["Subjects"]) ?? "", f);
                     for (int s = 0; s < f.Length; s++)
                         if (f[s])
@@ -191,7 +191,7 @@ namespace Zensalix.Services.Access
                     {
                         int ix = Convert.ToInt32(rd["SubjectIndex"]);
                         // Indices outside 0 to 13 and repeated indices are dropped.
-                        if (ix >= 0 && ix < 14 && !subs.Contains(ix)) subs.Add(ix);
+                        if (ix >= 0 && ix < SchoolConstants.SubjectCount && !subs.Contains(ix)) subs.Add(ix);
                     }
             }
 
@@ -271,7 +271,7 @@ namespace Zensalix.Services.Access
             using (SQLiteCommand c = AccessDb.NewCommand("DELETE FROM StudyBlocks", conn))
                 c.ExecuteNonQuery();
             foreach (Tuple<string, string> p in pairs)
-                for (int l = 0; l < 4; l++)
+                for (int l = 0; l < SchoolConstants.LevelCount; l++)
                     Exec(conn, "INSERT INTO StudyBlocks (DayName, HourName, LevelIndex) VALUES (?, ?, ?)", p.Item1, p.Item2, l);
             AccessDb.SetMeta("StudyBlocksByLevel", "1");
         }
@@ -332,7 +332,7 @@ namespace Zensalix.Services.Access
                     int id = rd.IsDBNull(0) ? 0 : Convert.ToInt32(rd[0]);
                     string subj = rd.IsDBNull(1) ? "" : Convert.ToString(rd[1]);
                     if (id <= 0) continue;
-                    bool[] flags = new bool[14];
+                    bool[] flags = new bool[SchoolConstants.SubjectCount];
                     // Subjects is read as comma-separated codes. Unknown codes are ignored, and
                     // ids of 0 or less are skipped.
                     if (!string.IsNullOrWhiteSpace(subj))
@@ -365,7 +365,7 @@ namespace Zensalix.Services.Access
             // Indices 8 and 10 get no rows of their own. Teachers flagged with 7, 8 or 10 feed
             // only the rows stored under index 7, because TeacherFlagsMatchSubject accepts any of
             // those flags there. The check against sourceSub passes every index that reaches it.
-            for (int ss = 0; ss < 14; ss++)
+            for (int ss = 0; ss < SchoolConstants.SubjectCount; ss++)
             {
                 if (ss == 8 || ss == 10) continue;
                 int sourceSub = (ss == 7 || ss == 8 || ss == 10) ? 7 : ss;
@@ -399,7 +399,7 @@ namespace Zensalix.Services.Access
         /// </summary>
         private static bool TeacherFlagsMatchSubject(bool[] flags, int subjectIndex)
         {
-            if (flags == null || subjectIndex < 0 || subjectIndex >= 14) return false;
+            if (flags == null || subjectIndex < 0 || subjectIndex >= SchoolConstants.SubjectCount) return false;
             if (flags[subjectIndex]) return true;
             return SchoolConstants.IsSocialStudiesSubject(subjectIndex) && (flags[7] || flags[8] || flags[10]);
         }
