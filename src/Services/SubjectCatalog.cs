@@ -299,8 +299,10 @@ namespace Zensalix.Services
                 new[] { "13", "SPORT", "SPORTS", "EPS", "SPORTIVE", "EDUCATIONPHYSIQUE", "PHYSICAL", "PE", "بدنية", "الرياضة", "رياضة", "رياضه" }
             };
 
-            // The longest alias of 4 or more characters found inside the label wins over shorter
-            // ones from earlier rows; ties keep the earlier row.
+            // Aliases of 4 or more characters match anywhere, and the longest one found inside the
+            // label wins over shorter ones from earlier rows; ties keep the earlier row. Example:
+            // "Maths 3AS" compacts to "MATHS3AS", which contains "MATHS" and gives 4. Shorter
+            // aliases must match exactly.
             int best = -1, bestLen = 0;
             for (int i = 0; i < rows.Length; i++)
                 foreach (string a in rows[i])
@@ -314,14 +316,6 @@ namespace Zensalix.Services
                 foreach (string a in rows[i])
                 {
                     if (c.Equals(a, StringComparison.Ordinal))
-                    {
-                        subjectId = i;
-                        return true;
-                    }
-                    // Aliases of 4 or more characters match anywhere. Example: "Maths 3AS"
-                    // compacts to "MATHS3AS", which contains "MATH" and gives 4. Shorter aliases
-                    // must match exactly.
-                    if (a.Length >= 4 && (c.StartsWith(a, StringComparison.Ordinal) || c.IndexOf(a, StringComparison.Ordinal) >= 0))
                     {
                         subjectId = i;
                         return true;
