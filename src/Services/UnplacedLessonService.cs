@@ -292,7 +292,8 @@ namespace Zensalix.Services
         public static string InsertMany(List<TimetableCell> cells, IList<UnplacedActivity> acts, string day, string hour)
         {
             // Every activity is checked before any cell is added, so a rejection from CanPlace
-            // leaves cells unchanged. A null return means success; any string is the reason for
+            // leaves cells unchanged; a room taken by an earlier activity of the batch removes the
+            // cells already added. A null return means success; any string is the reason for
             // refusal.
             if (acts == null || acts.Count == 0) return "حصة غير صالحة.";
             foreach (var act in acts)
@@ -300,11 +301,12 @@ namespace Zensalix.Services
                 string reason;
                 if (!CanPlace(cells, act, day, hour, out reason)) return reason;
             }
+            int firstAdded = cells.Count;
             foreach (var act in acts)
             {
                 var hours = NeededHours(hour, Math.Max(1, act.Duration));
                 var room = PickRoom(cells, act, day, hours[0]);
-                if (room == null) return "لا توجد قاعة شاغرة.";
+                if (room == null) { cells.RemoveRange(firstAdded, cells.Count - firstAdded); return "لا توجد قاعة شاغرة."; }
                 int teacherId = FindTeacherId(act.Teacher);
                 int mappedSubjectId;
                 SubjectComponent mappedComp;
@@ -318,9 +320,9 @@ namespace Zensalix.Services
                 // together.
                 foreach (var h in hours)
                 {
-                    // The room is chosen again for each hour, falling back to the first hour's
-                    // room.
-                    var hourRoom = PickRoom(cells, act, day, h) ?? room;
+                    // The room is chosen again for each hour.
+                    var hourRoom = PickRoom(cells, act, day, h);
+                    if (hourRoom == null) { cells.RemoveRange(firstAdded, cells.Count - firstAdded); return "لا توجد قاعة شاغرة."; }
                     foreach (var student in studentParents)
                         cells.Add(new TimetableCell { Kind = TimetableKind.Group, Name = student, Students = student,
                             DayName = day, HourName = h, Subject = act.Subject, Teacher = act.Teacher,

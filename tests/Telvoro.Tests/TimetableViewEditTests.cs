@@ -259,6 +259,19 @@ namespace Zensalix.Tests
             Assert.Contains(d[0] + "|" + h[0] + "|" + M, SavedTimetable.Grid(cells, TimetableKind.Group, "1م2"));
             Assert.Contains(d[0] + "|" + h[0] + "|" + M, SavedTimetable.Grid(cells, TimetableKind.Room, "S2"));
             Assert.Equal(0, UnplacedLessonService.Build(AppPaths.CurrentFet, null, cells).MissingActivities);
+
+            // Both halves of 2م1 at (D2, H0), where only S3 is free: the pair is refused whole.
+            string half(int id, string students) => "<Activity><Teacher>" + SavedTimetable.Ma + "</Teacher><Subject>" + M
+                + "</Subject><Students>" + students + "</Students><Duration>1</Duration><Id>" + id + "</Id><Active>true</Active></Activity>";
+            File.WriteAllText(AppPaths.CurrentFet, "<fet><Activities_List>" + half(10, "2م1أ") + half(11, "2م1ب") + "</Activities_List></fet>");
+            report = UnplacedLessonService.Build(AppPaths.CurrentFet, null, cells);
+            foreach (var room in FacilityService.LoadRooms().Where(r => r.Name != "S3"))
+                cells.AddRange(SavedTimetable.Lesson("x" + room.Id, "x" + room.Id, "x" + room.Id, room.Name, 1, d[2], h[0]));
+            var pair = UnplacedLessonService.ExpandPairedForInsert(report.Activities[0], report.Activities);
+            int count = cells.Count;
+            Assert.Equal(2, pair.Count);
+            Assert.Contains("قاعة", UnplacedLessonService.InsertMany(cells, pair, d[2], h[0]));
+            Assert.Equal(count, cells.Count);
         }
 
         [Fact]
