@@ -305,8 +305,6 @@ namespace Zensalix.Services
             foreach (var act in acts)
             {
                 var hours = NeededHours(hour, Math.Max(1, act.Duration));
-                var room = PickRoom(cells, act, day, hours[0]);
-                if (room == null) { cells.RemoveRange(firstAdded, cells.Count - firstAdded); return "لا توجد قاعة شاغرة."; }
                 int teacherId = FindTeacherId(act.Teacher);
                 int mappedSubjectId;
                 SubjectComponent mappedComp;
